@@ -1,0 +1,271 @@
+using System;
+using System.Linq;
+using System.Windows.Forms;
+
+namespace FirstInfoView
+{
+	public partial class Form1 : Form
+	{
+		private void WolMacTextBox_Leave(object sender, EventArgs e)
+		{
+			var raw = wolMacTextBox.Text;
+			string hex = System.Text.RegularExpressions.Regex.Replace(raw, @"[^0-9A-Fa-f]", "");
+			if (hex.Length % 2 == 1) hex = hex.Substring(0, hex.Length - 1);
+			var pairs = System.Linq.Enumerable.Range(0, hex.Length / 2)
+				.Select(i => hex.Substring(i * 2, 2).ToUpper());
+			wolMacTextBox.Text = string.Join(":", pairs);
+			SaveAppData();
+		}
+
+		private void InitializeWolDefaults()
+		{
+			var netInterface = System.Net.NetworkInformation.NetworkInterface
+				.GetAllNetworkInterfaces()
+				.FirstOrDefault(n => n.OperationalStatus == System.Net.NetworkInformation.OperationalStatus.Up &&
+					n.GetIPProperties().UnicastAddresses.Any(a => a.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork));
+			if (netInterface == null) return;
+			var addr = netInterface.GetIPProperties().UnicastAddresses.First(a => a.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork);
+			var ip = addr.Address;
+			var mask = addr.IPv4Mask;
+			var broadcast = GetBroadcastAddress(ip, mask);
+			var bxTextBox = base.Controls.Find("wolBroadcastTextBox", true).OfType<System.Windows.Forms.TextBox>().FirstOrDefault();
+			if (bxTextBox != null)
+				bxTextBox.Text = broadcast.ToString();
+		}
+
+		static System.Net.IPAddress GetBroadcastAddress(System.Net.IPAddress address, System.Net.IPAddress mask)
+		{
+			byte[] ipBytes = address.GetAddressBytes();
+			byte[] maskBytes = mask.GetAddressBytes();
+			byte[] broadcast = new byte[ipBytes.Length];
+			for (int i = 0; i < ipBytes.Length; i++)
+				broadcast[i] = (byte)(ipBytes[i] | ~maskBytes[i]);
+			return new System.Net.IPAddress(broadcast);
+		}
+
+		void SendWakeOnLan(string macAddress, string broadcastIP)
+		{
+			string mac = macAddress.Replace(":", "").Replace("-", "").Trim();
+			if (mac.Length != 12) throw new ArgumentException("Invalid MAC address");
+			var macBytes = new byte[6];
+			for (int i = 0; i < 6; i++)
+				macBytes[i] = Convert.ToByte(mac.Substring(i * 2, 2), 16);
+			byte[] packet = new byte[6 + 16 * macBytes.Length];
+			for (int i = 0; i < 6; i++) packet[i] = 0xFF;
+			for (int i = 0; i < 16; i++)
+				Buffer.BlockCopy(macBytes, 0, packet, 6 + i * macBytes.Length, macBytes.Length);
+			using (var udpClient = new System.Net.Sockets.UdpClient())
+			{
+				udpClient.EnableBroadcast = true;
+				udpClient.Send(packet, packet.Length, new System.Net.IPEndPoint(System.Net.IPAddress.Parse(broadcastIP), 9));
+			}
+		}
+
+		private void wolButton_Click(object sender, EventArgs e)
+		{
+			try
+			{
+				string mac = (base.Controls.Find("wolMacTextBox", true).First() as System.Windows.Forms.TextBox).Text;
+				string broadcast = (base.Controls.Find("wolBroadcastTextBox", true).First() as System.Windows.Forms.TextBox).Text;
+				SendWakeOnLan(mac, broadcast);
+				System.Windows.Forms.MessageBox.Show("Magic packet sent!", "WOL", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
+			}
+			catch (Exception ex)
+			{
+				System.Windows.Forms.MessageBox.Show("Error during WOL: " + ex.Message, "WOL Error", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
+			}
+		}
+
+		private async void upCheckButton_Click(object sender, EventArgs e)
+		{
+			var mac = wolMacTextBox.Text.Trim();
+			if (string.IsNullOrWhiteSpace(mac))
+			{
+				upStatusLabel.Text = "No MAC entered";
+				return;
+			}
+
+			string hex = mac
+				.Replace("-", "")
+				.Replace(":", "")
+				.ToLowerInvariant();
+			if (hex.Length != 12)
+			{
+				upStatusLabel.Text = "Invalid MAC";
+				return;
+			}
+			string macDash = string.Join("-", Enumerable.Range(0, 6)
+				.Select(i => hex.Substring(i * 2, 2))).ToLowerInvariant();
+
+			string arpOut;
+			try
+			{
+				var psi = new System.Diagnostics.ProcessStartInfo("arp", "-a")
+				{
+					RedirectStandardOutput = true,
+					UseShellExecute = false,
+					CreateNoWindow = true
+				};
+				using (var p = System.Diagnostics.Process.Start(psi))
+				{
+					arpOut = p.StandardOutput.ReadToEnd();
+					p.WaitForExit();
+				}
+			}
+			catch
+			{
+				upStatusLabel.Text = "ARP failed";
+				return;
+			}
+
+			string foundIp = null;
+			var lines = arpOut.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
+			foreach (var line in lines)
+			{
+				var parts = System.Text.RegularExpressions.Regex.Split(line.Trim(), @"\s+");
+				if (parts.Length >= 2)
+				{
+					string ip = parts[0];
+					string arpMac = parts[1].ToLowerInvariant();
+					if (arpMac == macDash)
+					{
+						foundIp = ip;
+						break;
+					}
+				}
+			}
+			if (foundIp == null)
+			{
+				upStatusLabel.Text = "IP not found in ARP";
+				return;
+			}
+
+			try
+			{
+				using (var ping = new System.Net.NetworkInformation.Ping())
+				{
+					var reply = await ping.SendPingAsync(foundIp, 1000);
+					upStatusLabel.Text = reply.Status == System.Net.NetworkInformation.IPStatus.Success
+						? $"Seems UP ({foundIp})"
+						: $"NO RESPONSE ({foundIp})";
+				}
+			}
+			catch
+			{
+				upStatusLabel.Text = $"Err ({foundIp})";
+			}
+		}
+
+		private async void portScanButton_Click(object sender, EventArgs e)
+		{
+			string host = urlTextBox.Text.Trim();
+			if (string.IsNullOrEmpty(host))
+			{
+				MessageBox.Show("Please enter an address.", "Port Scanner",
+								MessageBoxButtons.OK, MessageBoxIcon.Warning);
+				return;
+			}
+
+			if (!int.TryParse(portTextBox.Text.Trim(), out int port) ||
+				port < 1 || port > 65535)
+			{
+				MessageBox.Show("Invalid port. Please choose 1–65535.", "Port Scanner",
+								MessageBoxButtons.OK, MessageBoxIcon.Warning);
+				return;
+			}
+
+			using var client = new System.Net.Sockets.TcpClient();
+			var connectTask = client.ConnectAsync(host, port);
+			var timeoutTask = System.Threading.Tasks.Task.Delay(3000);
+
+			if ((await System.Threading.Tasks.Task.WhenAny(connectTask, timeoutTask)) == connectTask
+				&& client.Connected)
+			{
+				MessageBox.Show($"{host}:{port} is open.", "Port Scanner",
+								MessageBoxButtons.OK, MessageBoxIcon.Information);
+			}
+			else
+			{
+				MessageBox.Show($"{host}:{port} is closed or unreachable.", "Port Scanner",
+								MessageBoxButtons.OK, MessageBoxIcon.Error);
+			}
+		}
+
+		private void pingButton_Click(object sender, EventArgs e)
+		{
+			string host = urlTextBox.Text.Trim();
+			if (string.IsNullOrEmpty(host))
+			{
+				MessageBox.Show("Please enter an address.", "Ping",
+								MessageBoxButtons.OK, MessageBoxIcon.Warning);
+				return;
+			}
+
+			// Strip protocol (http:// or https://) if present, then strip any trailing path
+			if (host.StartsWith("http://", System.StringComparison.OrdinalIgnoreCase))
+				host = host.Substring(7);
+			else if (host.StartsWith("https://", System.StringComparison.OrdinalIgnoreCase))
+				host = host.Substring(8);
+
+			int slashIndex = host.IndexOf('/');
+			if (slashIndex >= 0)
+				host = host.Substring(0, slashIndex);
+
+			// Only plain host names and IP addresses may reach the command line
+			if (!System.Text.RegularExpressions.Regex.IsMatch(host, @"^[A-Za-z0-9:\[][A-Za-z0-9.:\-\[\]]*$"))
+			{
+				MessageBox.Show("Invalid address.", "Ping",
+								MessageBoxButtons.OK, MessageBoxIcon.Warning);
+				return;
+			}
+
+			// Build the ping command (continuous, Ctrl+C to stop)
+			string pingCmd = $"/k ping {host} -t";
+
+			System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+			{
+				FileName = "cmd.exe",
+				Arguments = pingCmd,
+				UseShellExecute = true,
+				CreateNoWindow = false
+			});
+		}
+
+		private void tracerouteButton_Click(object sender, EventArgs e)
+		{
+			// Default to localhost if target blank
+			string host = urlTextBox.Text.Trim();
+			if (string.IsNullOrEmpty(host))
+				host = "127.0.0.1";
+
+			// Strip protocol (http:// or https://) if present, then strip any trailing path
+			if (host.StartsWith("http://", System.StringComparison.OrdinalIgnoreCase))
+				host = host.Substring(7);
+			else if (host.StartsWith("https://", System.StringComparison.OrdinalIgnoreCase))
+				host = host.Substring(8);
+
+			int slashIndex = host.IndexOf('/');
+			if (slashIndex >= 0)
+				host = host.Substring(0, slashIndex);
+
+			// Only plain host names and IP addresses may reach the command line
+			if (!System.Text.RegularExpressions.Regex.IsMatch(host, @"^[A-Za-z0-9:\[][A-Za-z0-9.:\-\[\]]*$"))
+			{
+				MessageBox.Show("Invalid address.", "Traceroute",
+								MessageBoxButtons.OK, MessageBoxIcon.Warning);
+				return;
+			}
+
+			// Build the traceroute (tracert) command, with 1s timeout
+			string tracertCmd = $"/k tracert -d -w 1000 {host}";
+
+			System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+			{
+				FileName = "cmd.exe",
+				Arguments = tracertCmd,
+				UseShellExecute = true,
+				CreateNoWindow = false
+			});
+		}
+	}
+}
