@@ -42,21 +42,20 @@ public partial class Form1 : Form
 			{
 				pattern = @"\[reminder:\s*" +
 						  Regex.Escape(reminderTime.ToString("yyyy-MM-dd")) +
-						  @"\s*\]" + Regex.Escape(message) + @"[\r\n]*";
+						  @"\s*\]\s*(?<msg>" + Regex.Escape(message) + @")[\r\n]*";
 			}
 			else
 			{
 				pattern = @"\[reminder:\s*" +
 						  Regex.Escape(reminderTime.ToString("yyyy-MM-dd HH:mm")) +
-						  @"\s*\]" + Regex.Escape(message) + @"[\r\n]*";
+						  @"\s*\]\s*(?<msg>" + Regex.Escape(message) + @")[\r\n]*";
 			}
 
 			Match mat = Regex.Match(richTextBox1.Text, pattern, RegexOptions.IgnoreCase);
 			if (!mat.Success) return;                      // gave up – user may have re-worded
 
-			// Jump to the **message part** (i.e. right after the bracket)
-			int bracketEnd = mat.Value.IndexOf(']');
-			int messageStart = mat.Index + bracketEnd + 1;
+			// Jump to the **message part** (i.e. after the bracket and its spaces)
+			int messageStart = mat.Groups["msg"].Index;
 
 			BringAppToFront();                             // restore & raise
 			this.tabControl1.SelectedTab = tab1;                // make log visible
@@ -128,7 +127,7 @@ public partial class Form1 : Form
 			listBox.SelectedIndex = Math.Min(sel, listBox.Items.Count - 1);
 		}
 	}
-	void ShowAllRemindersForm()
+	void ShowAllReminders()
 	{
 		var form = new Form
 		{
@@ -633,5 +632,193 @@ public partial class Form1 : Form
 		f.Controls.Add(lbl);
 		f.Controls.Add(btn);
 		f.ShowDialog(this);
+	}
+
+	/// <summary>
+	/// A reminder tag with its date, or date and time, and the rest of its line. A tag whose
+	/// bracket holds more, such as "; DONE: ...", does not match.
+	/// </summary>
+	private static readonly Regex ReminderTagRegex = new(
+		@"\[reminder:\s*(?<dt>\d{4}-\d{2}-\d{2}(?:\s+\d{2}:\d{2})?)\s*\](?<msg>.*?)$",
+		RegexOptions.IgnoreCase | RegexOptions.Multiline);
+
+	private System.Windows.Forms.Timer? _reminderCheckTimer;
+	private DateTime _lastReminderCheck;
+
+	/// <summary>
+	/// The undone reminders of the log: "[reminder: yyyy-MM-dd HH:mm]" and "[reminder: yyyy-MM-dd]"
+	/// tags, each with the rest of its line as the message, or "(no message)".
+	/// </summary>
+	internal static List<(DateTime when, string message)> ParseReminders(string text)
+	{
+		var reminders = new List<(DateTime when, string message)>();
+		foreach (Match m in ReminderTagRegex.Matches(text ?? string.Empty))
+		{
+			if (!TryParseReminderTime(m.Groups["dt"].Value, out DateTime when))
+				continue;
+			string msg = m.Groups["msg"].Value.Trim();
+			reminders.Add((when, msg.Length == 0 ? "(no message)" : msg));
+		}
+		return reminders;
+	}
+
+	private static bool TryParseReminderTime(string dt, out DateTime when)
+	{
+		dt = Regex.Replace(dt, @"\s+", " ");
+		return DateTime.TryParseExact(dt, dt.Length == 10 ? "yyyy-MM-dd" : "yyyy-MM-dd HH:mm",
+			CultureInfo.InvariantCulture, DateTimeStyles.None, out when);
+	}
+
+	/// <summary>
+	/// Rewrites the tag of that reminder as "[reminder: &lt;dt&gt;; DONE: &lt;now&gt;]" in the log.
+	/// Null when the log holds no such undone reminder.
+	/// </summary>
+	private (bool changed, int originalStart, int originalLength, int newLength)? MarkReminderAsDone(DateTime when, string message)
+	{
+		foreach (Match m in ReminderTagRegex.Matches(richTextBox1.Text))
+		{
+			string msg = m.Groups["msg"].Value.Trim();
+			if (!TryParseReminderTime(m.Groups["dt"].Value, out DateTime tagTime) || tagTime != when ||
+				msg != message && !(msg.Length == 0 && message == "(no message)"))
+				continue;
+
+			int tagLength = m.Groups["msg"].Index - m.Index;
+			string dt = Regex.Replace(m.Groups["dt"].Value, @"\s+", " ");
+			string doneTag = $"[reminder: {dt}; DONE: {DateTime.Now.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture)}]";
+			richTextBox1.Text = richTextBox1.Text.Remove(m.Index, tagLength).Insert(m.Index, doneTag);
+			return (true, m.Index, tagLength, doneTag.Length);
+		}
+		return null;
+	}
+
+	private static Regex ReminderTagRegexFor(DateTime due)
+	{
+		string time = due.TimeOfDay == TimeSpan.Zero
+			? @"(?:\s+00:00)?"
+			: @"\s+" + Regex.Escape(due.ToString("HH:mm", CultureInfo.InvariantCulture));
+		return new Regex(@"\[reminder:\s*" + Regex.Escape(due.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)) + time + @"\s*\]",
+			RegexOptions.IgnoreCase);
+	}
+
+	/// <summary>True when the line holds an undone reminder tag for that date and time.</summary>
+	private bool LineContainsReminderTag(string line, DateTime due) => ReminderTagRegexFor(due).IsMatch(line);
+
+	/// <summary>The line with its reminder tag for oldDue moved to newDue.</summary>
+	private string ReplaceReminderTagInLine(string line, DateTime oldDue, DateTime newDue) =>
+		ReminderTagRegexFor(oldDue).Replace(line, $"[reminder: {newDue.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture)}]", 1);
+
+	/// <summary>Closes the reminder windows and stops their timers when the main menu goes away.</summary>
+	private void OnMainFormDisposed(object sender, EventArgs e)
+	{
+		_reminderCheckTimer?.Dispose();
+		_debounceRefreshTimer?.Dispose();
+		if (_allRemindersForm is { IsDisposed: false })
+			_allRemindersForm.Close();
+		if (_alertPopup is { IsDisposed: false })
+			_alertPopup.Close();
+	}
+
+	/// <summary>Checks the log once a minute for reminders that fell due since the last check.</summary>
+	private void StartReminderCheck()
+	{
+		_lastReminderCheck = DateTime.Now;
+		_reminderCheckTimer = new System.Windows.Forms.Timer { Interval = 60_000 };
+		_reminderCheckTimer.Tick += (_, _) => CheckDueReminders();
+		_reminderCheckTimer.Start();
+	}
+
+	/// <summary>
+	/// When a reminder fell due since the last check and no popup is open, shows the popup with
+	/// every undone reminder that is due.
+	/// </summary>
+	private void CheckDueReminders()
+	{
+		if (_alertPopup != null)
+			return;
+
+		DateTime now = DateTime.Now;
+		var due = ParseReminders(richTextBox1.Text).Where(r => r.when <= now).ToList();
+		bool fellDue = due.Any(r => r.when > _lastReminderCheck);
+		_lastReminderCheck = now;
+		if (fellDue)
+			ShowDueReminderPopup(due.OrderByDescending(r => r.when).ToList());
+	}
+
+	/// <summary>
+	/// Builds the due-reminder popup around its state (w), its snooze choices (y) and its
+	/// flashing (x); the reminders due this minute come first.
+	/// </summary>
+	private void ShowDueReminderPopup(List<(DateTime due, string message)> dueReminders)
+	{
+		var popup = new w { lu = this, now = DateTime.Now };
+		popup.popupNowKey = popup.now.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture);
+		popup.alerts = dueReminders.Where(popup.lv).Concat(dueReminders.Where(popup.lw)).ToList();
+
+		var form = new Form
+		{
+			Text = "⏰ Reminder",
+			Size = new Size(380, 230),
+			StartPosition = FormStartPosition.CenterScreen,
+			FormBorderStyle = FormBorderStyle.FixedDialog,
+			MaximizeBox = false,
+			MinimizeBox = false,
+			TopMost = true
+		};
+		popup.reminderForm = form;
+		popup.headerLabel = new Label { Dock = DockStyle.Top, Height = 44, TextAlign = ContentAlignment.MiddleCenter, Font = new Font("Segoe UI", 10F, FontStyle.Bold) };
+		popup.countLabel = new Label { Dock = DockStyle.Top, Height = 20, TextAlign = ContentAlignment.MiddleCenter };
+		popup.msgLabel = new TwoLineEllipsisLabel { Dock = DockStyle.Fill, Font = new Font("Segoe UI", 11F) };
+
+		popup.snoozeMenu = new ContextMenuStrip();
+		popup.me("5 minutes", TimeSpan.FromMinutes(5));
+		popup.me("15 minutes", TimeSpan.FromMinutes(15));
+		popup.me("1 hour", TimeSpan.FromHours(1));
+		popup.me("1 day", TimeSpan.FromDays(1));
+		popup.snoozeMenu.Items.Add("Custom...", null, popup.mg);
+
+		popup.doneMenu = new ContextMenuStrip();
+		popup.doneMenu.Items.Add("Mark as done", null, popup.mj);
+		popup.doneMenu.Items.Add("Show in log", null, popup.md);
+		popup.doneMenu.Items.Add("All reminders", null, popup.mb);
+
+		var prevButton = new Button { Text = "◀", Width = 32 };
+		prevButton.Click += popup.lz;
+		var nextButton = new Button { Text = "▶", Width = 32 };
+		nextButton.Click += popup.ma;
+		popup.btnSnooze = new Button { Text = "Snooze ▾", Width = 80 };
+		popup.btnSnooze.Click += popup.mi;
+		popup.btnDone = new Button { Text = "Done ▾", Width = 80 };
+		popup.btnDone.Click += popup.mk;
+		popup.btnClose = new Button { Text = "Close", Width = 80 };
+		popup.btnClose.Click += popup.mc;
+
+		var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 36, WrapContents = false };
+		buttons.Controls.AddRange(new Control[] { prevButton, nextButton, popup.btnSnooze, popup.btnDone, popup.btnClose });
+		form.Controls.Add(popup.msgLabel);
+		form.Controls.Add(popup.countLabel);
+		form.Controls.Add(popup.headerLabel);
+		form.Controls.Add(buttons);
+
+		var flashing = new x
+		{
+			mm = popup,
+			flashTimer = new System.Windows.Forms.Timer { Interval = 400 },
+			startFlashTimer = new System.Windows.Forms.Timer { Interval = 500 }
+		};
+		flashing.flashTimer.Tick += flashing.mn;
+		flashing.startFlashTimer.Tick += flashing.mo;
+
+		form.FormClosed += popup.lx;
+		form.FormClosed += (_, _) =>
+		{
+			flashing.startFlashTimer.Dispose();
+			flashing.flashTimer.Dispose();
+		};
+		form.Shown += popup.ml;
+		form.Shown += (_, _) => flashing.startFlashTimer.Start();
+
+		_alertPopup = form;
+		popup.ly();
+		form.Show(this);
 	}
 }

@@ -19,18 +19,24 @@ namespace FirstInfoView
 
 		private void InitializeWolDefaults()
 		{
-			var netInterface = System.Net.NetworkInformation.NetworkInterface
-				.GetAllNetworkInterfaces()
-				.FirstOrDefault(n => n.OperationalStatus == System.Net.NetworkInformation.OperationalStatus.Up &&
-					n.GetIPProperties().UnicastAddresses.Any(a => a.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork));
-			if (netInterface == null) return;
-			var addr = netInterface.GetIPProperties().UnicastAddresses.First(a => a.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork);
+			var addr = FindLocalIPv4Address();
+			if (addr == null) return;
 			var ip = addr.Address;
 			var mask = addr.IPv4Mask;
 			var broadcast = GetBroadcastAddress(ip, mask);
 			var bxTextBox = base.Controls.Find("wolBroadcastTextBox", true).OfType<System.Windows.Forms.TextBox>().FirstOrDefault();
 			if (bxTextBox != null)
 				bxTextBox.Text = broadcast.ToString();
+		}
+
+		/// <summary>The first IPv4 address of the first active interface that has one.</summary>
+		private static System.Net.NetworkInformation.UnicastIPAddressInformation FindLocalIPv4Address()
+		{
+			var netInterface = System.Net.NetworkInformation.NetworkInterface
+				.GetAllNetworkInterfaces()
+				.FirstOrDefault(n => n.OperationalStatus == System.Net.NetworkInformation.OperationalStatus.Up &&
+					n.GetIPProperties().UnicastAddresses.Any(a => a.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork));
+			return netInterface?.GetIPProperties().UnicastAddresses.First(a => a.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork);
 		}
 
 		static System.Net.IPAddress GetBroadcastAddress(System.Net.IPAddress address, System.Net.IPAddress mask)
@@ -266,6 +272,112 @@ namespace FirstInfoView
 				UseShellExecute = true,
 				CreateNoWindow = false
 			});
+		}
+
+		/// <summary>
+		/// Pings every address of the local IPv4 /24 (the interface InitializeWolDefaults uses) and
+		/// lists the ones that answered.
+		/// </summary>
+		private async void netScanButton_Click(object sender, EventArgs e)
+		{
+			var addr = FindLocalIPv4Address();
+			if (addr == null)
+			{
+				MessageBox.Show("No active IPv4 network interface found.", "Network Scan", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+				return;
+			}
+
+			byte[] b = addr.Address.GetAddressBytes();
+			string subnet = $"{b[0]}.{b[1]}.{b[2]}.0/24";
+			netScanButton.Enabled = false;
+			try
+			{
+				var answered = await ScanSubnetAsync(addr.Address);
+				MessageBox.Show(answered.Count == 0
+						? $"No address answered in {subnet}."
+						: $"Addresses that answered in {subnet}:{Environment.NewLine}" + string.Join(Environment.NewLine, answered),
+					"Network Scan", MessageBoxButtons.OK, MessageBoxIcon.Information);
+			}
+			finally
+			{
+				netScanButton.Enabled = true;
+			}
+		}
+
+		/// <summary>Pings .1 to .254 of the address's /24 at once, with a short timeout.</summary>
+		internal static async System.Threading.Tasks.Task<List<System.Net.IPAddress>> ScanSubnetAsync(System.Net.IPAddress address)
+		{
+			byte[] b = address.GetAddressBytes();
+			var pings = Enumerable.Range(1, 254).Select(async i =>
+			{
+				var ip = new System.Net.IPAddress(new byte[] { b[0], b[1], b[2], (byte)i });
+				try
+				{
+					using var ping = new System.Net.NetworkInformation.Ping();
+					var reply = await ping.SendPingAsync(ip, 500);
+					return reply.Status == System.Net.NetworkInformation.IPStatus.Success ? ip : null;
+				}
+				catch
+				{
+					return null;
+				}
+			});
+			return (await System.Threading.Tasks.Task.WhenAll(pings)).Where(ip => ip != null).ToList();
+		}
+
+		private void systemMgmtButton_Click(object sender, EventArgs e)
+		{
+			try
+			{
+				System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mmc.exe", "compmgmt.msc") { UseShellExecute = true });
+			}
+			catch (Exception ex)
+			{
+				MessageBox.Show("Could not open Computer Management: " + ex.Message, "Management Console", MessageBoxButtons.OK, MessageBoxIcon.Error);
+			}
+		}
+
+		private void aboutToolLabel_Click(object sender, EventArgs e)
+		{
+			MessageBox.Show($"FirstInfoView{Environment.NewLine}Version {AppVersion.FullVersion}{Environment.NewLine}{startedToolLabel.Text}",
+				"About", MessageBoxButtons.OK, MessageBoxIcon.Information);
+		}
+
+		/// <summary>Fills the PC Info page with facts about this computer, read now.</summary>
+		private void FillPcInfo()
+		{
+			listBox1.Items.Clear();
+			listBox1.Items.Add("Computer name: " + Environment.MachineName);
+			listBox1.Items.Add("User: " + Environment.UserName);
+			listBox1.Items.Add("Domain: " + Environment.UserDomainName);
+			listBox1.Items.Add("OS: " + Environment.OSVersion);
+			listBox1.Items.Add("Uptime: " + TimeSpan.FromMilliseconds(Environment.TickCount64).ToString(@"d\.hh\:mm\:ss"));
+			foreach (var n in System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces()
+				.Where(n => n.OperationalStatus == System.Net.NetworkInformation.OperationalStatus.Up))
+			{
+				var ipv4 = n.GetIPProperties().UnicastAddresses
+					.Where(a => a.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
+					.Select(a => a.Address.ToString());
+				string mac = string.Join(":", n.GetPhysicalAddress().GetAddressBytes().Select(x => x.ToString("X2")));
+				listBox1.Items.Add($"{n.Name}: IPv4 {string.Join(", ", ipv4)}  MAC {(mac.Length == 0 ? "-" : mac)}");
+			}
+		}
+
+		private void ListBox1_DrawItem(object sender, DrawItemEventArgs e)
+		{
+			if (e.Index < 0) return;
+			bool selected = (e.State & DrawItemState.Selected) == DrawItemState.Selected;
+			Color back = selected ? SystemColors.Highlight : _darkMode ? ThemeManager.DarkControlBack : listBox1.BackColor;
+			Color fore = selected ? SystemColors.HighlightText : _darkMode ? ThemeManager.DarkText : listBox1.ForeColor;
+			using (var brush = new SolidBrush(back))
+				e.Graphics.FillRectangle(brush, e.Bounds);
+			TextRenderer.DrawText(e.Graphics, listBox1.Items[e.Index].ToString(), e.Font, e.Bounds, fore, TextFormatFlags.Left | TextFormatFlags.VerticalCenter);
+		}
+
+		private void kopiërenToolStripMenuItem_Click(object sender, EventArgs e)
+		{
+			if (listBox1.SelectedItem != null)
+				SafeClipboard.SetText(listBox1.SelectedItem.ToString());
 		}
 	}
 }

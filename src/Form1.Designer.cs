@@ -595,4 +595,72 @@ public partial class Form1 : Form
 		ResumeLayout(false);
 		PerformLayout();
 	}
+
+	private System.ComponentModel.IContainer components = null;
+
+	/// <summary>
+	/// Disposes the designer's components together with the form.
+	/// </summary>
+	protected override void Dispose(bool disposing)
+	{
+		if (disposing)
+			components?.Dispose();
+		base.Dispose(disposing);
+	}
+
+	private DarkTabControl tabControl1;
+	private Panel tabHeaderPanel;
+	private Button tabLogButton;
+	private Button tabPcInfoButton;
+	private Button tabToolsButton;
+	private TabPage tab1;
+	private RichTextBox richTextBox1;
+	private ContextMenuStrip cmsLog;
+	private ToolStripMenuItem miCutLog;
+	private ToolStripMenuItem miCopyLog;
+	private ToolStripMenuItem miPasteLog;
+	private ToolStripMenuItem shareWithQRToolStripMenuItem;
+	private ToolStripSeparator toolStripSeparator1;
+	private ToolStripMenuItem addNoteToolStripMenuItem;
+	private ToolStripMenuItem reminderToolStripMenuItem;
+	private ToolStripSeparator toolStripSeparator2;
+	private ToolStripMenuItem findToolStripMenuItem;
+	private ToolStripMenuItem searchOnInternetToolStripMenuItem;
+	private ToolStripMenuItem viewToolStripMenuItem;
+	private ToolStripMenuItem openDirToolStripMenuItem;
+	private ToolStripMenuItem viewNotesToolStripMenuItem;
+	private ToolStripMenuItem templatesToolStripMenuItem;
+	private TabPage tab2;
+	private ListBox listBox1;
+	private ContextMenuStrip contextMenuStrip;
+	private ToolStripMenuItem kopiërenToolStripMenuItem;
+	private TabPage tab3;
+	private Button systemMgmtButton;
+	private Panel toolsStatusBarPanel;
+	private Label startedToolLabel;
+	private Label aboutToolLabel;
+	private Button netScanButton;
+	private Label macLabel;
+	private TextBox wolMacTextBox;
+	private Label ipLabel;
+	private TextBox wolBroadcastTextBox;
+	private Button wolButton;
+	private Label urlLabel;
+	private TextBox urlTextBox;
+	private Label portLabel;
+	private TextBox portTextBox;
+	private Label botSep;
+	private Label midSep;
+	private Label topSep;
+	private Button upCheckButton;
+	private Label upStatusLabel;
+	private Label portToolLabel;
+	private Label toolTitleLabel;
+	private Button portScanButton;
+	private Button tracerouteButton;
+	private Button pingButton;
+	private ComboBox fontSizeComboBox;
+	private Label lastEditedLabel;
+	private Button timestampButton;
+	private Button dataInfoButton;
 }

@@ -10,6 +10,15 @@ namespace FirstInfoView
 {
 	public partial class Form1 : Form
 	{
+		/// <summary>One snooze choice of the reminder popup: snoozes its popup (mp) by ts.</summary>
+		private sealed class y
+		{
+			public w mp;
+			public TimeSpan ts;
+
+			internal void mq(object s, EventArgs e) => mp.mf(ts);
+		}
+
 		private sealed class w
 		{
 			public DateTime now;

@@ -1,9 +1,8 @@
 /*
- * Keeps a process-wide on/off switch for the time tools, set from the parsed settings root by
- * UpdateFromJson. A boolean TimeInfo property of any letter case decides the value. A missing key,
- * a non-boolean value, or any exception during the check turns the switch on and writes TimeInfo:
- * true into the settings file. TimeInfoEnabledChanged is raised only when the stored value
- * actually flips.
+ * Holds a process-wide on/off flag for date and time details, sets it from a parsed settings root
+ * and raises an event whenever it changes. A boolean key matched without regard to case sets the
+ * flag. A missing or non-boolean key, or a root that cannot be enumerated, turns the flag on and
+ * writes the key back to the file as true.
  */
 using System;
 using System.IO;
@@ -12,154 +11,105 @@ using System.Text.Json.Nodes;
 
 namespace FirstInfoView
 {
-    /// <summary>
-    /// Privacy guard for time information features.
-    /// If settings.json contains a boolean "TimeInfo" property, it decides whether the features are enabled.
-    /// If "TimeInfo" is missing, the features are enabled and the key is written to the file.
-    /// </summary>
+    // Runtime privacy switch for date/time information in the GUI.
+    // Automatically added to the config.json files if it is missing (default: true/on).
     internal static class TimeInfoPrivacy
     {
-        /// <summary>
-        /// Guards _isTimeInfoEnabled so reads and the compare-and-set in the setter are atomic
-        /// across threads.
-        /// </summary>
-        private static readonly object Sync = new();
-        /// <summary>
-        /// Starts true, so the time tools count as enabled before any settings have been read.
-        /// </summary>
+        private static readonly object Sync = new object();
         private static bool _isTimeInfoEnabled = true;
 
-        /// <summary>
-        /// Gets whether time information features (Stopwatch, Timer, Lap) are enabled.
-        /// </summary>
         public static bool IsTimeInfoEnabled
         {
             get { lock (Sync) return _isTimeInfoEnabled; }
             private set
             {
-                // Records whether this call flipped the value, so the event can be raised after
-                // the lock is released and handlers never run while holding Sync.
                 bool changed;
                 lock (Sync)
                 {
-                    if (_isTimeInfoEnabled == value) { changed = false; }
-                    else { _isTimeInfoEnabled = value; changed = true; }
+                    if (_isTimeInfoEnabled == value) return;
+                    _isTimeInfoEnabled = value;
+                    changed = true;
                 }
-                if (changed)
-                    TimeInfoEnabledChanged?.Invoke(null, value);
+                // The event is raised after the lock is released, so handlers never run while Sync
+                // is held. The sender is null because the class is static.
+                if (changed) TimeInfoEnabledChanged?.Invoke(null, value);
             }
         }
 
-        /// <summary>
-        /// Raised when the enabled state changes.
-        /// </summary>
-        public static event EventHandler<bool>? TimeInfoEnabledChanged;
+        public static event EventHandler<bool> TimeInfoEnabledChanged;
 
-        /// <summary>
-        /// Updates the privacy state from settings.json root.
-        /// Writes "TimeInfo": true to the settings file if the key is missing (initialization).
-        /// </summary>
-        /// <param name="root">Root JsonElement of settings.json</param>
-        /// <param name="dataPath">Path to settings.json (data.json)</param>
         public static void UpdateFromJson(JsonElement root, string dataPath)
         {
             try
             {
-                // Returns false both when no key matches and when the matching key holds a string,
-                // number or null, so both cases take the initialising branch.
-                if (TryGetBooleanPropertyIgnoreCase(root, "TimeInfo", out var value))
+                // Example: {"timeinfo": false} turns the flag off and leaves the file untouched,
+                // while {"TimeInfo": "no"} counts as missing and is rewritten as true.
+                if (TryGetBooleanPropertyIgnoreCase(root, "TimeInfo", out bool value))
                 {
                     IsTimeInfoEnabled = value;
+                    return;
                 }
-                else
-                {
-                    // Key is missing: initialize to true by default
-                    IsTimeInfoEnabled = true;
-                    // Both branches end with the switch on; only this branch and the catch touch
-                    // the file.
-                    EnsureTimeInfoKeyInJson(dataPath, true);
-                }
+
+                // If the key is missing: enable it and add it to the file
+                IsTimeInfoEnabled = true;
+                EnsureTimeInfoKeyInJson(dataPath, true);
             }
             catch
             {
-                // Reached when root is not a JSON object or when the write in the try throws; the
-                // write is tried again here, and an exception from it is not caught and leaves the
-                // method.
+                // EnumerateObject throws when the root is not a JSON object, which lands here and
+                // takes the same turn-on-and-write path.
                 IsTimeInfoEnabled = true;
                 EnsureTimeInfoKeyInJson(dataPath, true);
             }
         }
 
-        /// <summary>
-        /// Tries to retrieve a boolean property from JSON case-insensitively.
-        /// </summary>
-        private static bool TryGetBooleanPropertyIgnoreCase(JsonElement root, string propertyName, out bool value)
+        private static bool TryGetBooleanPropertyIgnoreCase(
+            JsonElement root, string propertyName, out bool value)
         {
             value = false;
-            // EnumerateObject throws when root is not an object, which sends UpdateFromJson to its
-            // catch.
-            foreach (var p in root.EnumerateObject())
+
+            foreach (JsonProperty property in root.EnumerateObject())
             {
-                if (!string.Equals(p.Name, propertyName, StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(property.Name, propertyName, StringComparison.OrdinalIgnoreCase))
                     continue;
 
-                if (p.Value.ValueKind == JsonValueKind.True)
+                if (property.Value.ValueKind == JsonValueKind.True)
                 {
                     value = true;
                     return true;
                 }
-                if (p.Value.ValueKind == JsonValueKind.False)
+
+                if (property.Value.ValueKind == JsonValueKind.False)
                 {
                     value = false;
                     return true;
                 }
-                // The first case-insensitive match decides, so a later differently cased boolean
-                // key is never examined.
-                return false; // exists but not bool
+
+                // Only the first name match counts, and a non-boolean value there ends the search
+                // without checking later duplicates.
+                return false;
             }
-            return false; // key not found
+
+            return false;
         }
 
-        /// <summary>
-        /// Adds or updates the "TimeInfo" key in settings.json.
-        /// </summary>
         private static void EnsureTimeInfoKeyInJson(string dataPath, bool value)
         {
-            // Existing top-level properties survive only when the file parses as a JSON object.
-            var obj = LoadOrCreateJsonRoot(dataPath);
-
-            // Set or update TimeInfo key
-            obj["TimeInfo"] = value;
-
-            var serializeOptions = new JsonSerializerOptions { WriteIndented = true };
-            // Rewrites the whole file as indented JSON; write failures propagate to the caller.
-            File.WriteAllText(dataPath, obj.ToJsonString(serializeOptions));
-        }
-
-        /// <summary>
-        /// Loads the root object from JSON file, creating a new one if it doesn't exist or is invalid.
-        /// </summary>
-        private static JsonObject LoadOrCreateJsonRoot(string dataPath)
-        {
-            // A missing file yields an empty object, so the later write creates the file.
-            if (!File.Exists(dataPath))
-                return new JsonObject();
+            // A read-only instance may not write to config.json.
+            if (AppSessionLock.IsReadOnly) return;
 
             try
             {
-                var text = File.ReadAllText(dataPath);
-                if (string.IsNullOrWhiteSpace(text))
-                    return new JsonObject();
-
-                // A valid file whose root is an array or scalar also yields an empty object, so
-                // its content is replaced on write.
-                return JsonNode.Parse(text) as JsonObject ?? new JsonObject();
+                JsonObject root = ConfigJsonFile.LoadForUpdate(dataPath);
+                // A null result means the file could not be read, or its corrupt content could not
+                // be copied, so nothing is written.
+                if (root == null) return;
+                root["TimeInfo"] = value;
+                ConfigJsonFile.Write(dataPath, root);
             }
-            catch
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
             {
-                // Unreadable or malformed files fall back to an empty object, so the rewritten
-                // file holds only TimeInfo.
-                return new JsonObject();
+                ErrorLog.Write("Adding 'TimeInfo' to config.json", ex);
             }
         }
     }

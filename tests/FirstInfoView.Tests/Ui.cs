@@ -1,0 +1,115 @@
+using System.Collections.Concurrent;
+using FirstInfoView;
+
+namespace FirstInfoView.Tests;
+
+/// <summary>
+/// Runs every UI test on one STA thread with a clean data folder, and drives the real windows.
+/// </summary>
+internal static class Ui
+{
+	private static readonly BlockingCollection<Action> Queue = new();
+
+	static Ui()
+	{
+		var thread = new Thread(() =>
+		{
+			foreach (Action action in Queue.GetConsumingEnumerable())
+				action();
+		}) { IsBackground = true };
+		thread.SetApartmentState(ApartmentState.STA);
+		thread.Start();
+	}
+
+	public static string BaseDir => AppDomain.CurrentDomain.BaseDirectory;
+
+	/// <summary>Runs the test body on the UI thread after removing the app's data folders.</summary>
+	public static void Run(Action body)
+	{
+		Exception? failure = null;
+		using var done = new ManualResetEventSlim();
+		Queue.Add(() =>
+		{
+			try
+			{
+				foreach (string dir in new[] { "appdata", "notes", "logscreens", "templates" })
+				{
+					string path = Path.Combine(BaseDir, dir);
+					if (Directory.Exists(path))
+						Directory.Delete(path, true);
+				}
+				body();
+			}
+			catch (Exception ex)
+			{
+				failure = ex;
+			}
+			finally
+			{
+				foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
+					form.Dispose();
+				done.Set();
+			}
+		});
+		done.Wait();
+		if (failure != null)
+			throw new Xunit.Sdk.XunitException(failure.ToString());
+	}
+
+	/// <summary>Shows a new main window as Program.Main would.</summary>
+	public static Form1 OpenMain()
+	{
+		var form = new Form1();
+		form.Show();
+		Pump();
+		return form;
+	}
+
+	public static void Pump(int milliseconds = 100)
+	{
+		DateTime end = DateTime.Now.AddMilliseconds(milliseconds);
+		do
+		{
+			Application.DoEvents();
+			Thread.Sleep(5);
+		} while (DateTime.Now < end);
+	}
+
+	public static T Find<T>(Control root, string name) where T : Control => (T)root.Controls.Find(name, true).Single();
+
+	public static RichTextBox Log(Form1 form) => Find<RichTextBox>(form, "richTextBox1");
+
+	public static ToolStripMenuItem LogMenu(Form1 form, string name) =>
+		(ToolStripMenuItem)Log(form).ContextMenuStrip.Items.Find(name, true).Single();
+
+	public static T OpenForm<T>(Func<Form, bool>? match = null) where T : Form =>
+		Application.OpenForms.OfType<T>().Last(f => !f.IsDisposed && (match == null || match(f)));
+
+	/// <summary>
+	/// Runs the action; every modal window that opens meanwhile (a message box) is read and
+	/// closed. Returns the text of those windows.
+	/// </summary>
+	public static string ReadDialogs(Action action)
+	{
+		var before = new HashSet<Form>(Application.OpenForms.Cast<Form>());
+		var texts = new List<string>();
+		using var timer = new System.Windows.Forms.Timer { Interval = 100 };
+		timer.Tick += (_, _) =>
+		{
+			foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => !before.Contains(f) && f.Modal).ToList())
+			{
+				texts.Add(dialog.Text + ": " + string.Join(" ", AllText(dialog)));
+				dialog.Close();
+			}
+		};
+		timer.Start();
+		action();
+		Pump(150);
+		return string.Join("\n", texts);
+	}
+
+	private static IEnumerable<string> AllText(Control control) =>
+		control.Controls.Cast<Control>().SelectMany(c => new[] { c.Text }.Concat(AllText(c)));
+
+	public static string DataFile(string name) => Path.Combine(BaseDir, "appdata", name);
+}
