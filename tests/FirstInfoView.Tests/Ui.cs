@@ -38,6 +38,7 @@ internal static class Ui
 					if (Directory.Exists(path))
 						Directory.Delete(path, true);
 				}
+				StartSession();
 				body();
 			}
 			catch (Exception ex)
@@ -48,12 +49,23 @@ internal static class Ui
 			{
 				foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
 					form.Dispose();
+				AppSessionLock.Release();
 				done.Set();
 			}
 		});
 		done.Wait();
 		if (failure != null)
 			throw new Xunit.Sdk.XunitException(failure.ToString());
+	}
+
+	/// <summary>Takes the session lock and sets up safe saves the way Program.Main does.</summary>
+	public static void StartSession()
+	{
+		AppDataMigration.MigrateRootFilesToAppData();
+		AppSessionLock.Initialize();
+		var sessionBackup = new SessionBackup(AppPaths.BackupDir, DateTime.Now);
+		SafeFile.BackupPathResolver = AppPaths.GetBackupPath;
+		SafeFile.BeforeOverwrite = path => sessionBackup.BackupOnce(path);
 	}
 
 	/// <summary>Shows a new main window as Program.Main would.</summary>
@@ -73,6 +85,20 @@ internal static class Ui
 			Application.DoEvents();
 			Thread.Sleep(5);
 		} while (DateTime.Now < end);
+	}
+
+	/// <summary>
+	/// Clicks the control at a point the way a mouse does: button down and up go through the
+	/// window procedure, so an exception from a handler takes the path of a real click.
+	/// </summary>
+	public static void Click(Control control, int x = 5, int y = 5)
+	{
+		var wndProc = typeof(NativeWindow).GetMethods(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
+			.Single(m => m.Name == "WndProc" && m.GetParameters().Length == 4);
+		Type msgType = wndProc.GetParameters()[1].ParameterType;
+		var position = (IntPtr)((y << 16) | x);
+		wndProc.Invoke(null, new[] { control.Handle, Enum.ToObject(msgType, 0x201), (object)(IntPtr)1, position });
+		wndProc.Invoke(null, new[] { control.Handle, Enum.ToObject(msgType, 0x202), (object)IntPtr.Zero, position });
 	}
 
 	public static T Find<T>(Control root, string name) where T : Control => (T)root.Controls.Find(name, true).Single();
@@ -108,8 +134,11 @@ internal static class Ui
 		return string.Join("\n", texts);
 	}
 
+	/// <summary>The texts of a window's controls and its own string fields (a message box draws its message).</summary>
 	private static IEnumerable<string> AllText(Control control) =>
-		control.Controls.Cast<Control>().SelectMany(c => new[] { c.Text }.Concat(AllText(c)));
+		control.GetType().GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly)
+			.Where(f => f.FieldType == typeof(string)).Select(f => (string)f.GetValue(control))
+			.Concat(control.Controls.Cast<Control>().SelectMany(c => new[] { c.Text }.Concat(AllText(c))));
 
 	public static string DataFile(string name) => Path.Combine(BaseDir, "appdata", name);
 }
