@@ -328,6 +328,8 @@ public partial class Form1 : Form
 		var results = new List<SearchResult>();
 		findButton.Click += (_, _) =>
 		{
+			if (termBox.Text.Trim().Length == 0)
+				return;
 			results = SearchLogAndNotes(termBox.Text.Trim());
 			resultList.Items.Clear();
 			foreach (SearchResult r in results)
@@ -344,6 +346,11 @@ public partial class Form1 : Form
 
 		if (_darkMode)
 			ThemeManager.ApplyDarkToForm(dlg);
+		dlg.Shown += (_, _) =>
+		{
+			dlg.Activate();
+			termBox.Focus();
+		};
 		dlg.Show(this);
 	}
 
@@ -351,9 +358,6 @@ public partial class Form1 : Form
 	private List<SearchResult> SearchLogAndNotes(string term)
 	{
 		var results = new List<SearchResult>();
-		if (term.Length == 0)
-			return results;
-
 		AddHits(results, richTextBox1.Text, "data.log", term, false);
 
 		string notesDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "notes");

@@ -93,12 +93,36 @@ internal static class Ui
 	/// </summary>
 	public static void Click(Control control, int x = 5, int y = 5)
 	{
+		var position = (IntPtr)((y << 16) | x);
+		Send(control, 0x201, (IntPtr)1, position);
+		Send(control, 0x202, IntPtr.Zero, position);
+	}
+
+	/// <summary>Double-clicks the control at a point through the window procedure.</summary>
+	public static void DoubleClick(Control control, Point at)
+	{
+		var position = (IntPtr)((at.Y << 16) | at.X);
+		Send(control, 0x201, (IntPtr)1, position);
+		Send(control, 0x202, IntPtr.Zero, position);
+		Send(control, 0x203, (IntPtr)1, position);
+		Send(control, 0x202, IntPtr.Zero, position);
+		Pump(50);
+	}
+
+	/// <summary>Presses a key on the focused control through the window procedure.</summary>
+	public static void Key(Control control, Keys key)
+	{
+		control.Focus();
+		Send(control.ContainsFocus && control.Controls.Count > 0 ? control.Controls.Cast<Control>().FirstOrDefault(c => c.Focused) ?? control : control, 0x100, (IntPtr)key, IntPtr.Zero);
+		Pump(50);
+	}
+
+	public static void Send(Control control, int message, IntPtr wParam, IntPtr lParam)
+	{
 		var wndProc = typeof(NativeWindow).GetMethods(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
 			.Single(m => m.Name == "WndProc" && m.GetParameters().Length == 4);
 		Type msgType = wndProc.GetParameters()[1].ParameterType;
-		var position = (IntPtr)((y << 16) | x);
-		wndProc.Invoke(null, new[] { control.Handle, Enum.ToObject(msgType, 0x201), (object)(IntPtr)1, position });
-		wndProc.Invoke(null, new[] { control.Handle, Enum.ToObject(msgType, 0x202), (object)IntPtr.Zero, position });
+		wndProc.Invoke(null, new[] { control.Handle, Enum.ToObject(msgType, message), (object)wParam, lParam });
 	}
 
 	public static T Find<T>(Control root, string name) where T : Control => (T)root.Controls.Find(name, true).Single();
@@ -106,7 +130,10 @@ internal static class Ui
 	public static RichTextBox Log(Form1 form) => Find<RichTextBox>(form, "richTextBox1");
 
 	public static ToolStripMenuItem LogMenu(Form1 form, string name) =>
-		(ToolStripMenuItem)Log(form).ContextMenuStrip.Items.Find(name, true).Single();
+		MenuItems(Log(form).ContextMenuStrip.Items).Single(item => item.Name == name);
+
+	private static IEnumerable<ToolStripMenuItem> MenuItems(ToolStripItemCollection items) =>
+		items.OfType<ToolStripMenuItem>().SelectMany(item => new[] { item }.Concat(MenuItems(item.DropDownItems)));
 
 	public static T OpenForm<T>(Func<Form, bool>? match = null) where T : Form =>
 		Application.OpenForms.OfType<T>().Last(f => !f.IsDisposed && (match == null || match(f)));
