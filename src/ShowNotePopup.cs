@@ -45,8 +45,6 @@ internal sealed class ShowNotePopup
 			Font = new Font("Segoe UI", _fontSize),
 			ReadOnly = AppSessionLock.IsReadOnly
 		};
-		if (existed)
-			box.LoadFile(notePath);
 		var saveButton = new Button { Name = "noteSaveButton", Text = "Save", Dock = DockStyle.Bottom, Height = 28 };
 		saveButton.Click += (_, _) => SaveNote(box, notePath);
 		form.Controls.Add(box);
@@ -57,7 +55,15 @@ internal sealed class ShowNotePopup
 			ThemeManager.ApplyDarkToForm(form);
 			box.BackColor = ThemeManager.DarkControlBack;
 		}
-		ApplyColorRule(box, c => NoteTextColorRules.ForDisplay(IsAutoColor(c), c, _darkMode));
+		// The note is loaded and recoloured once the window exists, so the text box keeps its colours.
+		form.Shown += (_, _) =>
+		{
+			if (existed)
+				box.LoadFile(notePath);
+			ApplyColorRule(box, c => NoteTextColorRules.ForDisplay(IsAutoColor(c), c, _darkMode));
+			if (_darkMode)
+				box.SelectionColor = NoteTextColorRules.DarkDefault;
+		};
 
 		form.FormClosing += (_, _) =>
 		{
@@ -96,8 +102,12 @@ internal sealed class ShowNotePopup
 	private static void ApplyColorRule(RichTextBox box, Func<Color, NoteColorAction> rule)
 	{
 		int selStart = box.SelectionStart, selLength = box.SelectionLength;
-		for (int i = 0; i < box.TextLength; i++)
+		string text = box.Text;
+		for (int i = 0; i < text.Length; i++)
 		{
+			// A line break shows no colour.
+			if (text[i] == '\n')
+				continue;
 			box.Select(i, 1);
 			switch (rule(box.SelectionColor))
 			{
