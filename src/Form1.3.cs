@@ -673,7 +673,7 @@ public partial class Form1 : Form
 	/// Rewrites the tag of that reminder as "[reminder: &lt;dt&gt;; DONE: &lt;now&gt;]" in the log.
 	/// Null when the log holds no such undone reminder.
 	/// </summary>
-	private (bool changed, int originalStart, int originalLength, int newLength)? MarkReminderAsDone(DateTime when, string message)
+	internal (bool changed, int originalStart, int originalLength, int newLength)? MarkReminderAsDone(DateTime when, string message)
 	{
 		foreach (Match m in ReminderTagRegex.Matches(richTextBox1.Text))
 		{
@@ -718,10 +718,14 @@ public partial class Form1 : Form
 			_alertPopup.Close();
 	}
 
-	/// <summary>Checks the log once a minute for reminders that fell due since the last check.</summary>
+	/// <summary>
+	/// Checks the log once a minute for reminders that fell due since the last check; the first
+	/// check also takes the reminders of the minute the window opened in.
+	/// </summary>
 	private void StartReminderCheck()
 	{
-		_lastReminderCheck = DateTime.Now;
+		DateTime now = DateTime.Now;
+		_lastReminderCheck = new DateTime(now.Year, now.Month, now.Day, now.Hour, now.Minute, 0).AddTicks(-1);
 		_reminderCheckTimer = new System.Windows.Forms.Timer { Interval = 60_000 };
 		_reminderCheckTimer.Tick += (_, _) => CheckDueReminders();
 		_reminderCheckTimer.Start();
@@ -731,7 +735,7 @@ public partial class Form1 : Form
 	/// When a reminder fell due since the last check and no popup is open, shows the popup with
 	/// every undone reminder that is due.
 	/// </summary>
-	private void CheckDueReminders()
+	internal void CheckDueReminders()
 	{
 		if (_alertPopup != null)
 			return;

@@ -140,9 +140,9 @@ internal static class Ui
 
 	/// <summary>
 	/// Runs the action; every modal window that opens meanwhile (a message box) is read and
-	/// closed. Returns the text of those windows.
+	/// closed, unless answer handles it. Returns the text of those windows.
 	/// </summary>
-	public static string ReadDialogs(Action action)
+	public static string ReadDialogs(Action action, Func<Form, bool>? answer = null)
 	{
 		var before = new HashSet<Form>(Application.OpenForms.Cast<Form>());
 		var texts = new List<string>();
@@ -152,7 +152,8 @@ internal static class Ui
 			foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => !before.Contains(f) && f.Modal).ToList())
 			{
 				texts.Add(dialog.Text + ": " + string.Join(" ", AllText(dialog)));
-				dialog.Close();
+				if (answer == null || !answer(dialog))
+					dialog.Close();
 			}
 		};
 		timer.Start();
