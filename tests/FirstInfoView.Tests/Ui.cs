@@ -142,7 +142,7 @@ internal static class Ui
 	/// Runs the action; every modal window that opens meanwhile (a message box) is read and
 	/// closed, unless answer handles it. Returns the text of those windows.
 	/// </summary>
-	public static string ReadDialogs(Action action, Func<Form, bool>? answer = null)
+	public static string ReadDialogs(Action action, Func<Form, bool>? answer = null, int waitMs = 150)
 	{
 		var before = new HashSet<Form>(Application.OpenForms.Cast<Form>());
 		var texts = new List<string>();
@@ -158,7 +158,8 @@ internal static class Ui
 		};
 		timer.Start();
 		action();
-		Pump(150);
+		for (int waited = 0; waited < waitMs && (waited < 150 || texts.Count == 0); waited += 50)
+			Pump(50);
 		return string.Join("\n", texts);
 	}
 
