@@ -90,7 +90,7 @@ internal sealed class InfoForm : Form
 
 		Action reload = ReloadList;
 		TrackerScreenshotStore.Changed += reload;
-		FormClosed += (_, _) =>
+		Disposed += (_, _) =>
 		{
 			TrackerScreenshotStore.Changed -= reload;
 			s_instance = null;
