@@ -726,7 +726,7 @@ public partial class Form1 : Form
 	{
 		DateTime now = DateTime.Now;
 		_lastReminderCheck = new DateTime(now.Year, now.Month, now.Day, now.Hour, now.Minute, 0).AddTicks(-1);
-		_reminderCheckTimer = new System.Windows.Forms.Timer { Interval = 60_000 };
+		_reminderCheckTimer = new System.Windows.Forms.Timer(components) { Interval = 60_000 };
 		_reminderCheckTimer.Tick += (_, _) => CheckDueReminders();
 		_reminderCheckTimer.Start();
 	}

@@ -63,6 +63,7 @@ public partial class Form1 : Form
 		portScanButton.Click += portScanButton_Click;
 		wolMacTextBox.Leave += WolMacTextBox_Leave;
 
+		components.Add(_saveTimer);
 		_saveTimer.Tick += (_, _) =>
 		{
 			_saveTimer.Stop();
