@@ -1,9 +1,3 @@
-/*
- * Keeps one process-wide flag for whether timeline capture is on, and tells subscribers through a
- * static event only when that flag actually changes. Icon requests read the flag to choose between
- * two embedded .ico resources, building a new Icon from the assembly on each call. Both loaders
- * return null rather than throwing, so callers of GetCurrentIcon must handle null.
- */
 using System;
 using System.Windows.Forms;
 

@@ -26,9 +26,6 @@ public class InfoFormTests
 		return Ui.Find<ListBox>(Ui.OpenForm<InfoForm>(), "screenshotListBox");
 	}
 
-	private static IEnumerable<Control> All(Control root) =>
-		root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
-
 	[Fact]
 	public void Data_info_window_opens_once_and_lists_the_pasted_screenshots_or_says_there_are_none()
 	{
@@ -60,13 +57,13 @@ public class InfoFormTests
 
 			Ui.Send(viewer, 0x100, (IntPtr)Keys.Right, IntPtr.Zero);
 			Assert.Equal("Viewer (3/3)", viewer.Text);
-			All(viewer).OfType<Button>().Single(b => b.Text == "→").PerformClick();
+			Ui.All(viewer).OfType<Button>().Single(b => b.Text == "→").PerformClick();
 			Assert.Equal("Viewer (1/3)", viewer.Text);
-			All(viewer).OfType<TrackBar>().Single().Value = 1;
+			Ui.All(viewer).OfType<TrackBar>().Single().Value = 1;
 			Assert.Equal("Viewer (2/3)", viewer.Text);
 
 			Clipboard.SetText("before");
-			All(viewer).OfType<PictureBox>().Single().ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "Copy").PerformClick();
+			Ui.All(viewer).OfType<PictureBox>().Single().ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "Copy").PerformClick();
 			Assert.True(Clipboard.ContainsImage());
 		});
 	}
@@ -82,9 +79,9 @@ public class InfoFormTests
 			var list = OpenInfo(form);
 			list.SelectedIndex = 1;
 			var viewer = Ui.OpenForm<ScreenshotViewerForm>();
-			var delete = All(viewer).OfType<PictureBox>().Single().ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "Delete");
+			var delete = Ui.All(viewer).OfType<PictureBox>().Single().ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "Delete");
 
-			Ui.ReadDialogs(delete.PerformClick, dialog => { All(dialog).OfType<Button>().Single(b => b.Text == "Yes").PerformClick(); return true; });
+			Ui.ReadDialogs(delete.PerformClick, dialog => { Ui.All(dialog).OfType<Button>().Single(b => b.Text == "Yes").PerformClick(); return true; });
 
 			Assert.False(File.Exists(Png(Shots[1])));
 			Assert.DoesNotContain(Shots[1], Ui.Log(form).Text);
@@ -97,7 +94,7 @@ public class InfoFormTests
 			Assert.Equal("Viewer (2/2)", viewer.Text);
 			Assert.Equal(2, list.Items.Count);
 
-			Ui.ReadDialogs(delete.PerformClick, dialog => { All(dialog).OfType<Button>().Single(b => b.Text == "No").PerformClick(); return true; });
+			Ui.ReadDialogs(delete.PerformClick, dialog => { Ui.All(dialog).OfType<Button>().Single(b => b.Text == "No").PerformClick(); return true; });
 			Assert.True(File.Exists(Png(Shots[2])));
 		});
 	}

@@ -7,10 +7,7 @@ public class RemindersTests
 	private static string At(DateTime t) => t.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture);
 
 	private static Button ButtonOf(Control root, string text) =>
-		All(root).OfType<Button>().First(b => b.Text == text);
-
-	private static IEnumerable<Control> All(Control root) =>
-		root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+		Ui.All(root).OfType<Button>().First(b => b.Text == text);
 
 	/// <summary>The popup's menu behind a button: the menu its click handler opens.</summary>
 	private static ContextMenuStrip MenuBehind(Button button, string field)
@@ -70,7 +67,7 @@ public class RemindersTests
 			Ui.ReadDialogs(() => Ui.LogMenu(form, "reminderToolStripMenuItem").PerformClick(),
 				dialog => { ButtonOf(dialog, "View All Reminders").PerformClick(); return true; });
 			Ui.Pump();
-			var list = All(Ui.OpenForm<Form>(f => f.Text == "Active Reminders")).OfType<ListBox>().Single();
+			var list = Ui.All(Ui.OpenForm<Form>(f => f.Text == "Active Reminders")).OfType<ListBox>().Single();
 			string Shown() => string.Join("|", list.Items.Cast<object>().Select(i => i is ValueTuple<DateTime, string> r ? r.Item2 : i.ToString()));
 			Assert.Equal("──── Today ────|late call|──── Past ────|water plants|──── Future ────|trip", Shown());
 
@@ -128,7 +125,7 @@ public class RemindersTests
 
 			CheckAMinuteLater(form);
 			var popup = Ui.OpenForm<Form>(f => f.Text == "⏰ Reminder");
-			var labels = All(popup).OfType<Label>().ToList();
+			var labels = Ui.All(popup).OfType<Label>().ToList();
 			Assert.Contains(labels, l => l.Text.EndsWith("Now"));
 			Assert.Contains(labels, l => l.Text == "1/2 reminder(s)");
 			Assert.Contains(labels, l => l.Text == "call Bob");
@@ -178,7 +175,7 @@ public class RemindersTests
 			{
 				if (dialog.Text != "Custom Snooze")
 					return false;
-				All(dialog).OfType<DateTimePicker>().Single().Value = DateTime.Now.AddHours(-1);
+				Ui.All(dialog).OfType<DateTimePicker>().Single().Value = DateTime.Now.AddHours(-1);
 				ButtonOf(dialog, "OK").PerformClick();
 				return true;
 			});
@@ -188,7 +185,7 @@ public class RemindersTests
 			DateTime target = DateTime.Now.AddDays(1);
 			Ui.ReadDialogs(() => Choose(snooze, "Custom..."), dialog =>
 			{
-				All(dialog).OfType<DateTimePicker>().Single().Value = target;
+				Ui.All(dialog).OfType<DateTimePicker>().Single().Value = target;
 				ButtonOf(dialog, "OK").PerformClick();
 				return true;
 			});

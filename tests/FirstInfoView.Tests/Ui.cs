@@ -109,11 +109,11 @@ internal static class Ui
 		Pump(50);
 	}
 
-	/// <summary>Presses a key on the focused control through the window procedure.</summary>
+	/// <summary>Presses a key on the control through the window procedure.</summary>
 	public static void Key(Control control, Keys key)
 	{
 		control.Focus();
-		Send(control.ContainsFocus && control.Controls.Count > 0 ? control.Controls.Cast<Control>().FirstOrDefault(c => c.Focused) ?? control : control, 0x100, (IntPtr)key, IntPtr.Zero);
+		Send(control, 0x100, (IntPtr)key, IntPtr.Zero);
 		Pump(50);
 	}
 
@@ -124,6 +124,9 @@ internal static class Ui
 		Type msgType = wndProc.GetParameters()[1].ParameterType;
 		wndProc.Invoke(null, new[] { control.Handle, Enum.ToObject(msgType, message), (object)wParam, lParam });
 	}
+
+	public static IEnumerable<Control> All(Control root) =>
+		root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
 
 	public static T Find<T>(Control root, string name) where T : Control => (T)root.Controls.Find(name, true).Single();
 
