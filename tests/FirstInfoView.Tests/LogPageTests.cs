@@ -50,6 +50,19 @@ public class LogPageTests
 	}
 
 	[Fact]
+	public void F9_hotkey_message_writes_a_timestamp_from_any_page()
+	{
+		Ui.Run(() =>
+		{
+			var form = Ui.OpenMain();
+			Ui.Find<Button>(form, "tabToolsButton").PerformClick();
+			Ui.Send(form, 0x0312, (IntPtr)1, IntPtr.Zero);
+			Assert.Equal("tab1", Ui.Find<TabControl>(form, "tabControl1").SelectedTab.Name);
+			Assert.Matches("^" + Stamp + "$", Ui.Log(form).Text);
+		});
+	}
+
+	[Fact]
 	public void Paste_inserts_clipboard_text_as_plain_text_at_the_caret()
 	{
 		// Mono's X11 clipboard hands out no images, so the image branch cannot be tried here.
