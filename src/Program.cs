@@ -4,7 +4,8 @@ internal static class Program
 {
 	/// <summary>
 	/// Starts the app in the order the start-up classes ask for: error handlers first, then the
-	/// data migration and the session lock, then safe saves with one session backup per file.
+	/// data migration and the session lock (naming its owner in a read-only start), then safe saves
+	/// with one session backup per file.
 	/// </summary>
 	[STAThread]
 	private static void Main()
@@ -19,6 +20,8 @@ internal static class Program
 		AppSessionLock.Initialize();
 		if (AppSessionLock.AbortLaunch)
 			return;
+		if (AppSessionLock.IsReadOnly)
+			AppSessionLock.ShowInUseMessage();
 
 		var sessionBackup = new SessionBackup(AppPaths.BackupDir, DateTime.Now);
 		SafeFile.BackupPathResolver = AppPaths.GetBackupPath;

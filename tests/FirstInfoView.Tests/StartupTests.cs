@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.RegularExpressions;
 
 namespace FirstInfoView.Tests;
 
@@ -8,6 +9,41 @@ public class StartupTests
 
 	private static void WriteLock(string host, string user, DateTime createdUtc, int processId) =>
 		File.WriteAllText(AppPaths.LockPath, JsonSerializer.Serialize(new { Hostname = host, Username = user, CreatedUtc = createdUtc, ProcessId = processId }));
+
+	/// <summary>
+	/// Starts the program through Program.Main, hands its main window to use once it shows and then
+	/// closes it. Returns the text of the boxes the start showed.
+	/// </summary>
+	private static string StartProgram(Action<Form1> use)
+	{
+		var main = typeof(Program).GetMethod("Main", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
+		Exception? failure = null;
+		bool used = false;
+		using var timer = new System.Windows.Forms.Timer { Interval = 100 };
+		timer.Tick += (_, _) =>
+		{
+			Form1? form = Application.OpenForms.OfType<Form1>().FirstOrDefault(f => f.Visible);
+			if (form == null)
+				return;
+			timer.Stop();
+			try
+			{
+				use(form);
+			}
+			catch (Exception ex)
+			{
+				failure = ex;
+			}
+			used = true;
+			form.Close();
+		};
+		timer.Start();
+		string shown = Ui.ReadDialogs(() => main.Invoke(null, null));
+		if (failure != null)
+			throw new Xunit.Sdk.XunitException(failure.ToString());
+		Assert.True(used);
+		return shown;
+	}
 
 	[Fact]
 	public void Second_start_by_the_same_user_is_refused_and_the_lock_goes_when_the_first_closes()
@@ -31,44 +67,42 @@ public class StartupTests
 	}
 
 	[Fact]
-	public void Stale_lock_of_this_computer_is_taken_over()
+	public void Stale_lock_of_this_computer_is_taken_over_and_the_start_shows_no_box()
 	{
 		Ui.Run(() =>
 		{
 			WriteLock(Environment.MachineName, Environment.UserName, DateTime.UtcNow.AddHours(-1), int.MaxValue);
-			Assert.Equal("", Ui.ReadDialogs(AppSessionLock.Initialize));
-			Assert.False(AppSessionLock.AbortLaunch);
-			Assert.False(AppSessionLock.IsReadOnly);
-			using var taken = JsonDocument.Parse(File.ReadAllText(AppPaths.LockPath));
-			Assert.Equal(Pid, taken.RootElement.GetProperty("ProcessId").GetInt32());
+			string shown = StartProgram(form =>
+			{
+				Assert.False(AppSessionLock.IsReadOnly);
+				using var taken = JsonDocument.Parse(File.ReadAllText(AppPaths.LockPath));
+				Assert.Equal(Pid, taken.RootElement.GetProperty("ProcessId").GetInt32());
+			});
+			Assert.Equal("", shown);
 		});
 	}
 
 	[Fact]
-	public void Lock_of_another_computer_gives_a_read_only_session_that_writes_nothing()
+	public void Lock_of_another_computer_names_its_owner_once_and_gives_a_read_only_session_that_writes_nothing()
 	{
 		Ui.Run(() =>
 		{
 			WriteLock("OTHER-PC", "someone", DateTime.UtcNow.AddMinutes(-5), 4242);
 			byte[] lockBefore = File.ReadAllBytes(AppPaths.LockPath);
-			AppSessionLock.Initialize();
-			Assert.True(AppSessionLock.IsReadOnly);
-			AppSessionLock.StartReadOnlyTitleEnforcer();
+			string shown = StartProgram(form =>
+			{
+				var log = Ui.Log(form);
+				Ui.Pump(600);
+				Assert.EndsWith(" (Read-only)", form.Text);
+				Assert.True(log.ReadOnly);
+				log.Text = "typed in a read-only session";
+				Ui.Pump(1300);
+			});
 
-			var form = Ui.OpenMain();
-			var log = Ui.Log(form);
-			Ui.Pump(600);
-			Assert.EndsWith(" (Read-only)", form.Text);
-			Assert.True(log.ReadOnly);
-			log.Text = "typed in a read-only session";
-			Ui.Pump(1300);
-			form.Close();
-			AppSessionLock.Release();
-
+			Assert.Single(Regex.Matches(shown, "Already in use by someone on OTHER-PC"));
 			Assert.False(File.Exists(AppPaths.ConfigPath));
 			Assert.False(File.Exists(AppPaths.LogPath));
 			Assert.Equal(lockBefore, File.ReadAllBytes(AppPaths.LockPath));
-			Assert.Contains("Already in use by someone on OTHER-PC", Ui.ReadDialogs(() => AppSessionLock.ShowInUseMessage()));
 		});
 	}
 
@@ -78,9 +112,8 @@ public class StartupTests
 		Ui.Run(() =>
 		{
 			File.WriteAllText(AppPaths.LockPath, "not json");
-			AppSessionLock.Initialize();
-			Assert.True(AppSessionLock.IsReadOnly);
-			Assert.Contains("Already in use on another location", Ui.ReadDialogs(() => AppSessionLock.ShowInUseMessage()));
+			string shown = StartProgram(_ => Assert.True(AppSessionLock.IsReadOnly));
+			Assert.Contains("Already in use on another location", shown);
 		});
 	}
 
