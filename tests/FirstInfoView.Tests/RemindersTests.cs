@@ -4,6 +4,17 @@ namespace FirstInfoView.Tests;
 
 public class RemindersTests
 {
+	/// <summary>
+	/// The tests write reminders for the current minute and check them seconds later; starting
+	/// early in a minute keeps each test within one minute.
+	/// </summary>
+	public RemindersTests()
+	{
+		int second = DateTime.Now.Second;
+		if (second > 45)
+			Thread.Sleep((61 - second) * 1000);
+	}
+
 	private static string At(DateTime t) => t.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture);
 
 	private static Button ButtonOf(Control root, string text) =>
