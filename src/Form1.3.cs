@@ -12,6 +12,8 @@ namespace FirstInfoView;
 public partial class Form1 : Form
 {
 	private System.Windows.Forms.Timer? _debounceRefreshTimer;
+	/// <summary>Set while RebuildReminders restores the list's selection, which must not jump to the log.</summary>
+	private bool _restoringReminderSelection;
 
 	private void ScheduleReminderRefresh()
 	{
@@ -121,10 +123,12 @@ public partial class Form1 : Form
 				listBox.Items.Add(r);
 		}
 
-		// Restore selection if possible
+		// Restore selection if possible, without jumping to the log while the user types there
 		if (listBox.Items.Count > 0)
 		{
+			_restoringReminderSelection = true;
 			listBox.SelectedIndex = Math.Min(sel, listBox.Items.Count - 1);
+			_restoringReminderSelection = false;
 		}
 	}
 	void ShowAllReminders()
@@ -157,6 +161,7 @@ public partial class Form1 : Form
 		// When user selects a separator, jump to the first item under it; when user selects an actual item, jump:
 		listBox.SelectedIndexChanged += (s, e) =>
 		{
+			if (_restoringReminderSelection) return;
 			// If a real reminder item is selected, jump
 			var selObj = listBox.SelectedItem;
 			if (selObj is ValueTuple<DateTime, string> sel)

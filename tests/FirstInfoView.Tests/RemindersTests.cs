@@ -95,6 +95,13 @@ public class RemindersTests
 			list.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "Copy").PerformClick();
 			Assert.Equal($"{yesterday:yyyy-MM-dd}  09:00  water plants ", Clipboard.GetText());
 
+			// Typing in the log while an item is selected: the list follows and the caret stays.
+			log.Select(0, 0);
+			log.SelectedText = "x";
+			Ui.Pump(800);
+			Assert.Equal((1, 0), (log.SelectionStart, log.SelectionLength));
+			Assert.Equal(3, list.SelectedIndex);
+
 			list.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "Recovery Done").PerformClick();
 			Ui.Pump();
 			Assert.Matches($@"\[reminder: {At(yesterday.AddHours(9))}; DONE: \d{{4}}-\d{{2}}-\d{{2}} \d{{2}}:\d{{2}}\] water plants", log.Text);
