@@ -518,11 +518,11 @@ namespace FirstInfoView
         /// <returns>LapInfo or null if parsing fails.</returns>
         public static LapInfo? FromString(string lapString)
         {
-            // The pattern is unanchored and needs the elapsed part with three millisecond digits,
-            // as in "12:00:05  —  00:01:02.345 — note"; the description runs to the end of the
-            // line.
+            // The pattern is unanchored and reads the elapsed part as ToDisplayString writes it,
+            // in whole seconds with hours beyond 99 kept, or with three millisecond digits, as in
+            // "12:00:05  —  00:01:02.345 — note"; the description runs to the end of the line.
             var match = System.Text.RegularExpressions.Regex.Match(lapString,
-                @"(\d{2}:\d{2}:\d{2})\s+—\s+(\d{2}:\d{2}:\d{2}\.\d{3})(?:\s+—\s+(.+))?");
+                @"(\d{2}:\d{2}:\d{2})\s+—\s+(\d{2,}:\d{2}:\d{2}(?:\.\d{3})?)(?:\s+—\s+(.+))?");
             // With only a time of day parsed, the date of the result is the current date.
             if (match.Success && DateTime.TryParseExact(match.Groups[1].Value, "HH:mm:ss",
                 System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateTime lapTime))
@@ -531,11 +531,11 @@ namespace FirstInfoView
                 if (timeParts.Length == 3)
                 {
                     var milliParts = timeParts[2].Split('.');
-                    if (milliParts.Length == 2 &&
+                    if (milliParts.Length <= 2 &&
                         int.TryParse(timeParts[0], out int h) &&
                         int.TryParse(timeParts[1], out int m) &&
                         int.TryParse(milliParts[0], out int s) &&
-                        int.TryParse(milliParts[1], out int ms))
+                        int.TryParse(milliParts.Length == 2 ? milliParts[1] : "0", out int ms))
                     {
                         // Parts map to hours, minutes, seconds and milliseconds, so 00:01:02.345
                         // becomes 1 minute 2.345 seconds.

@@ -140,7 +140,8 @@ namespace FirstInfoView
         {
             JsonObject obj;
             // Uses the same fallback as the time-tools loader: missing, blank, malformed or
-            // non-object content becomes an empty object and is replaced on write.
+            // non-object content becomes an empty object and is replaced on write. A read failure is
+            // not caught, like a write failure, so a file that cannot be read is never replaced.
             if (!File.Exists(dataPath))
             {
                 obj = new JsonObject();
@@ -155,14 +156,16 @@ namespace FirstInfoView
                     else
                         obj = JsonNode.Parse(text) as JsonObject ?? new JsonObject();
                 }
-                catch
+                catch (JsonException)
                 {
                     obj = new JsonObject();
                 }
             }
             
-            // Set Tracker key to false
-            obj["Tracker"] = false;
+            // Set Tracker key to false, under the name of the first tracker key of any case that
+            // the file holds, as that is the one the reader takes
+            string key = obj.Select(p => p.Key).FirstOrDefault(k => k.Equals("tracker", StringComparison.OrdinalIgnoreCase)) ?? "Tracker";
+            obj[key] = false;
             
             var serializeOptions = new JsonSerializerOptions { WriteIndented = true };
             // Rewrites the whole file as indented JSON; a write failure is not caught.
