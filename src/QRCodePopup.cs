@@ -3,8 +3,8 @@
  * it collapses whitespace, rejects empty or over-1500-character results with a centered notice,
  * and only then builds the popup. The constructor lays out the controls, follows the shared icon
  * status, applies the dark theme and renders the code into the picture box. If rendering throws,
- * the popup closes itself and the caller checks IsDisposed before showing it modally. The picture
- * box image is the only source the copy button reads.
+ * the popup closes itself and the caller checks IsDisposed to say so instead of showing it
+ * modally. The picture box image is the only source the copy button reads.
  */
 using System.Drawing;
 using System.Runtime.InteropServices;
@@ -59,6 +59,7 @@ public class QRCodePopup : Form
             if (iconStatusChangedHandler is not null)
                 IconHelper.TimelineCaptureStatusChanged -= iconStatusChangedHandler;
         };
+        Disposed += (s, e) => qrPictureBox?.Image?.Dispose();
 
         // Add keyboard handling
         KeyPreview = true;
@@ -73,8 +74,9 @@ public class QRCodePopup : Form
         // Generate QR code first, then display content
         if (!GenerateQRCode(selectedText))
         {
-            // Close on a form whose window was never created disposes it, and ShowQRCodeForText
-            // reads IsDisposed to skip ShowDialog.
+            // Close on a form whose window was never created disposes it without FormClosed, so the
+            // handler is removed here, and ShowQRCodeForText reads IsDisposed to skip ShowDialog.
+            IconHelper.TimelineCaptureStatusChanged -= iconStatusChangedHandler;
             Close();
             return;
         }
@@ -204,11 +206,11 @@ public class QRCodePopup : Form
             // Just use the text as-is for maximum compatibility
             string qrText = text;
 
-            var qrGenerator = new QRCodeGenerator();
+            using var qrGenerator = new QRCodeGenerator();
             // ECC level Q lets a reader recover about a quarter of damaged modules, trading
             // capacity for robustness.
-            var qrData = qrGenerator.CreateQrCode(qrText, QRCodeGenerator.ECCLevel.Q);
-            var qrCode = new QRCode(qrData);
+            using var qrData = qrGenerator.CreateQrCode(qrText, QRCodeGenerator.ECCLevel.Q);
+            using var qrCode = new QRCode(qrData);
             // Twenty pixels per module, and the Zoom size mode scales the bitmap to fit the
             // 280x280 box while keeping its aspect ratio.
             var qrBitmap = qrCode.GetGraphic(20);
@@ -218,7 +220,7 @@ public class QRCodePopup : Form
         }
         catch (Exception)
         {
-            // Silently fail - no message boxes to avoid duplication
+            // No message box here: ShowQRCodeForText tells the user once the popup is gone
             return false;
         }
     }
@@ -493,7 +495,7 @@ public class QRCodePopup : Form
 
             // The 1500 limit counts characters after normalization, so collapsed whitespace does
             // not count against it. Text under the limit can still fail in the encoder, and the
-            // popup then closes itself without a message.
+            // popup then closes itself and is reported below.
             if (normalizedText.Length > 1500)
             {
                 ShowCenteredMessage(owner, "The selected text is too long for a QR code. Please select shorter text (max 1500 characters).", "Text Too Long", MessageBoxIcon.Warning, darkMode);
@@ -508,6 +510,8 @@ public class QRCodePopup : Form
             using var qrPopup = new QRCodePopup(textForQR, darkMode);
             if (!qrPopup.IsDisposed)
                 qrPopup.ShowDialog(owner);
+            else
+                ShowCenteredMessage(owner, "A QR code could not be made from the selected text. Please select shorter text.", "Error", MessageBoxIcon.Error, darkMode);
         }
         catch (Exception ex)
         {
