@@ -71,7 +71,7 @@ namespace FirstInfoView
 
 				using (var brush = new SolidBrush(this.ForeColor))
 				{
-					var fmt = new StringFormat(StringFormatFlags.LineLimit)
+					using var fmt = new StringFormat(StringFormatFlags.LineLimit)
 					{
 						Trimming = StringTrimming.EllipsisWord,
 						Alignment = StringAlignment.Center,

@@ -501,7 +501,11 @@ public partial class Form1 : Form
 	}
 	private void ShowAlertReminderPopup(List<(DateTime when, string message)> dueReminders)
 	{
-		var f = new Form
+		// The labels share these fonts; they and the modal form are disposed when it returns
+		using var regularFont = new Font("Segoe UI", 9, FontStyle.Regular);
+		using var boldFont = new Font(regularFont, FontStyle.Bold);
+		using var hintFont = new Font("Segoe UI", 8, FontStyle.Italic);
+		using var f = new Form
 		{
 			Text = $"⏰ Reminder{(dueReminders.Count > 1 ? "s" : "")} Due!",
 			Size = new Size(340, Math.Min(400, 50 + 30 * dueReminders.Count)),
@@ -533,20 +537,20 @@ public partial class Form1 : Form
 				AutoSize = false,
 				Width = 300,
 				Height = 30,
-				Font = new Font("Segoe UI", 9, FontStyle.Regular),
+				Font = regularFont,
 				Tag = (when, msg)
 			};
 
-			// Color coding: Today → Blue, Past → Red, Future → Gray
-			if (isToday && when.TimeOfDay == DateTime.Now.TimeOfDay)
+			// Color coding: Today → Blue, Past → Red, Future → Gray; due this minute → Green
+			if (isToday && when.Hour == DateTime.Now.Hour && when.Minute == DateTime.Now.Minute)
 			{
 				lbl.ForeColor = Color.FromArgb(0, 150, 0);        // Today
-				lbl.Font = new Font(lbl.Font, FontStyle.Bold);//Bold
+				lbl.Font = boldFont;//Bold
 			}
 			else if (isToday && when.TimeOfDay > DateTime.Now.TimeOfDay)
 			{
 				lbl.ForeColor = Color.Blue;				// Today
-				lbl.Font = new Font(lbl.Font, FontStyle.Bold);//Bold
+				lbl.Font = boldFont;//Bold
 			}
 			else if (isToday)
 			{
@@ -555,7 +559,7 @@ public partial class Form1 : Form
 			else if (isPast)
 			{
 				lbl.ForeColor = Color.Red;        // Past
-				lbl.Font = new Font(lbl.Font, FontStyle.Bold);//Bold
+				lbl.Font = boldFont;//Bold
 			}
 			else if (isFuture)
 			{
@@ -590,7 +594,7 @@ public partial class Form1 : Form
 			AutoSize = true,
 			Dock = DockStyle.Bottom,
 			TextAlign = ContentAlignment.MiddleCenter,
-			Font = new Font("Segoe UI", 8, FontStyle.Italic),
+			Font = hintFont,
 			ForeColor = Color.Gray,
 			Padding = new Padding(0, 4, 0, 4)
 		};

@@ -249,7 +249,7 @@ namespace FirstInfoView
 				var message = current.message;
 
 				// build dialog
-				var dlg = new Form
+				using var dlg = new Form
 				{
 					Text = "Custom Snooze",
 					Size = new Size(300, 135),
