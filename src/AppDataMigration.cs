@@ -167,13 +167,12 @@ namespace FirstInfoView
             try
             {
                 string content = File.ReadAllText(jsonRecoveryLog);
-                // The old log is deleted right after reading and before the empty check, so even
-                // an empty one is removed from the exe folder.
-                File.Delete(jsonRecoveryLog);
 
-                // Whitespace-only content adds nothing to error.log, not even the header lines.
+                // Whitespace-only content adds nothing to error.log, not even the header lines, and
+                // the empty old log is removed from the exe folder.
                 if (string.IsNullOrWhiteSpace(content))
                 {
+                    File.Delete(jsonRecoveryLog);
                     return;
                 }
 
@@ -186,6 +185,9 @@ namespace FirstInfoView
                     "--- Imported from json-recovery.log (FirstInfoView 0.6.9 and earlier) ---" + Environment.NewLine +
                     content.TrimEnd() + Environment.NewLine +
                     $"--- End of {LegacyJsonRecoveryLogName} ---{Environment.NewLine}{Environment.NewLine}");
+                // The old log is deleted only once its text stands in error.log; until then the
+                // next start finds it again.
+                File.Delete(jsonRecoveryLog);
             }
             catch (Exception ex)
             {

@@ -121,9 +121,16 @@ namespace FirstInfoView
                     return;
                 }
 
-                // Reached when the lock exists or could not be created for another reason. A
-                // failed read gives null, which leads to the generic read-only case at the end.
+                // Reached when the lock exists or could not be created for another reason. A lock
+                // that a launch at the same moment has created but not yet written reads as empty
+                // or locked, so a failed read is tried again for up to a second. Then it gives
+                // null, which leads to the generic read-only case at the end.
                 LockInfo? existingLock = TryReadLockFile(_lockFilePath);
+                for (int attempt = 0; existingLock == null && attempt < 10; attempt++)
+                {
+                    Thread.Sleep(100);
+                    existingLock = TryReadLockFile(_lockFilePath);
+                }
 
                 // Same computer and same Windows account, compared without case. This is the
                 // account's own lock, so read-only is never chosen on this path.
@@ -362,9 +369,10 @@ namespace FirstInfoView
                 return;
             }
 
-            // The ordinal EndsWith check leaves a title that already ends with the suffix
-            // unchanged. The TextChanged handler triggered by this write therefore stops there.
-            if (!form.Text.EndsWith(ReadOnlySuffix, StringComparison.Ordinal))
+            // The ordinal EndsWith check leaves a title that already ends with the suffix, or the
+            // "Read-only" title given above, unchanged. The TextChanged handler triggered by this
+            // write therefore stops there.
+            if (form.Text != "Read-only" && !form.Text.EndsWith(ReadOnlySuffix, StringComparison.Ordinal))
             {
                 form.Text += ReadOnlySuffix;
             }

@@ -149,7 +149,8 @@ namespace FirstInfoView
                 builder.Append(Escape(value));
                 first = false;
             }
-            return builder.ToString();
+            // A row of one empty field is written as "" so that Parse reads it back as a row.
+            return builder.Length == 0 && !first ? "\"\"" : builder.ToString();
         }
     }
 }
