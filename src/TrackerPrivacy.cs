@@ -2,8 +2,9 @@
  * Keeps a process-wide tracking switch that is on only when the settings root holds the boolean
  * true under a tracker key of any case. Anything else turns it off, including a missing key, a
  * false or non-boolean value, or an exception. Reading the settings never writes the file; only
- * ForceDisableTracker writes, storing Tracker: false and then switching off. HasTrackerKey reads
- * the file on its own to tell whether any tracker key exists, whatever its value.
+ * ForceDisableTracker writes, storing false under the tracker key the file holds (else Tracker)
+ * and then switching off. HasTrackerKey reads the file on its own to tell whether any tracker key
+ * exists, whatever its value.
  */
 using System;
 using System.IO;
