@@ -758,14 +758,15 @@ public partial class Form1 : Form
 	}
 
 	/// <summary>
-	/// Builds the due-reminder popup around its state (w), its snooze choices (y) and its
-	/// flashing (x); the reminders due this minute come first.
+	/// Builds the due-reminder popup around its state (DueReminderPopup), its snooze choices
+	/// (SnoozeChoice) and its flashing (DueReminderPopupFlasher); the reminders due this minute
+	/// come first.
 	/// </summary>
 	private void ShowDueReminderPopup(List<(DateTime due, string message)> dueReminders)
 	{
-		var popup = new w { lu = this, now = DateTime.Now };
+		var popup = new DueReminderPopup { owner = this, now = DateTime.Now };
 		popup.popupNowKey = popup.now.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture);
-		popup.alerts = dueReminders.Where(popup.lv).Concat(dueReminders.Where(popup.lw)).ToList();
+		popup.alerts = dueReminders.Where(popup.IsDueThisMinute).Concat(dueReminders.Where(popup.IsNotDueThisMinute)).ToList();
 
 		var form = new Form
 		{
@@ -783,27 +784,27 @@ public partial class Form1 : Form
 		popup.msgLabel = new TwoLineEllipsisLabel { Dock = DockStyle.Fill, Font = new Font("Segoe UI", 11F) };
 
 		popup.snoozeMenu = new ContextMenuStrip();
-		popup.me("5 minutes", TimeSpan.FromMinutes(5));
-		popup.me("15 minutes", TimeSpan.FromMinutes(15));
-		popup.me("1 hour", TimeSpan.FromHours(1));
-		popup.me("1 day", TimeSpan.FromDays(1));
-		popup.snoozeMenu.Items.Add("Custom...", null, popup.mg);
+		popup.AddSnoozeItem("5 minutes", TimeSpan.FromMinutes(5));
+		popup.AddSnoozeItem("15 minutes", TimeSpan.FromMinutes(15));
+		popup.AddSnoozeItem("1 hour", TimeSpan.FromHours(1));
+		popup.AddSnoozeItem("1 day", TimeSpan.FromDays(1));
+		popup.snoozeMenu.Items.Add("Custom...", null, popup.OnCustomSnoozeClick);
 
 		popup.doneMenu = new ContextMenuStrip();
-		popup.doneMenu.Items.Add("Mark as done", null, popup.mj);
-		popup.doneMenu.Items.Add("Show in log", null, popup.md);
-		popup.doneMenu.Items.Add("All reminders", null, popup.mb);
+		popup.doneMenu.Items.Add("Mark as done", null, popup.OnMarkDoneClick);
+		popup.doneMenu.Items.Add("Show in log", null, popup.OnShowInLogClick);
+		popup.doneMenu.Items.Add("All reminders", null, popup.OnAllRemindersClick);
 
 		var prevButton = new Button { Text = "◀", Width = 32 };
-		prevButton.Click += popup.lz;
+		prevButton.Click += popup.OnPreviousClick;
 		var nextButton = new Button { Text = "▶", Width = 32 };
-		nextButton.Click += popup.ma;
+		nextButton.Click += popup.OnNextClick;
 		popup.btnSnooze = new Button { Text = "Snooze ▾", Width = 80 };
-		popup.btnSnooze.Click += popup.mi;
+		popup.btnSnooze.Click += popup.OnSnoozeButtonClick;
 		popup.btnDone = new Button { Text = "Done ▾", Width = 80 };
-		popup.btnDone.Click += popup.mk;
+		popup.btnDone.Click += popup.OnDoneButtonClick;
 		popup.btnClose = new Button { Text = "Close", Width = 80 };
-		popup.btnClose.Click += popup.mc;
+		popup.btnClose.Click += popup.OnCloseClick;
 
 		var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 36, WrapContents = false };
 		buttons.Controls.AddRange(new Control[] { prevButton, nextButton, popup.btnSnooze, popup.btnDone, popup.btnClose });
@@ -812,26 +813,26 @@ public partial class Form1 : Form
 		form.Controls.Add(popup.headerLabel);
 		form.Controls.Add(buttons);
 
-		var flashing = new x
+		var flashing = new DueReminderPopupFlasher
 		{
-			mm = popup,
+			popup = popup,
 			flashTimer = new System.Windows.Forms.Timer { Interval = 400 },
 			startFlashTimer = new System.Windows.Forms.Timer { Interval = 500 }
 		};
-		flashing.flashTimer.Tick += flashing.mn;
-		flashing.startFlashTimer.Tick += flashing.mo;
+		flashing.flashTimer.Tick += flashing.OnFlashTick;
+		flashing.startFlashTimer.Tick += flashing.OnStartFlashTick;
 
-		form.FormClosed += popup.lx;
+		form.FormClosed += popup.OnFormClosed;
 		form.FormClosed += (_, _) =>
 		{
 			flashing.startFlashTimer.Dispose();
 			flashing.flashTimer.Dispose();
 		};
-		form.Shown += popup.ml;
+		form.Shown += popup.OnShown;
 		form.Shown += (_, _) => flashing.startFlashTimer.Start();
 
 		_alertPopup = form;
-		popup.ly();
+		popup.ShowCurrent();
 		form.Show(this);
 	}
 }

@@ -10,19 +10,19 @@ namespace FirstInfoView
 {
 	public partial class Form1 : Form
 	{
-		/// <summary>One snooze choice of the reminder popup: snoozes its popup (mp) by ts.</summary>
-		private sealed class y
+		/// <summary>One snooze choice of the reminder popup: snoozes its popup by delay.</summary>
+		private sealed class SnoozeChoice
 		{
-			public w mp;
-			public TimeSpan ts;
+			public DueReminderPopup popup;
+			public TimeSpan delay;
 
-			internal void mq(object s, EventArgs e) => mp.mf(ts);
+			internal void OnClick(object s, EventArgs e) => popup.Snooze(delay);
 		}
 
-		private sealed class w
+		private sealed class DueReminderPopup
 		{
 			public DateTime now;
-			public Form1 lu; // outer instance reference
+			public Form1 owner;
 			public Form reminderForm;
 			public List<(DateTime due, string message)> alerts;
 			public int current;
@@ -33,17 +33,17 @@ namespace FirstInfoView
 			public Button btnSnooze, btnDone, btnClose;
 			public ContextMenuStrip doneMenu;
 
-			internal bool lv((DateTime due, string message) a) => a.due.Date == now.Date && a.due.Hour == now.Hour && a.due.Minute == now.Minute;
+			internal bool IsDueThisMinute((DateTime due, string message) a) => a.due.Date == now.Date && a.due.Hour == now.Hour && a.due.Minute == now.Minute;
 
-			internal bool lw((DateTime due, string message) a) => !lv(a);
+			internal bool IsNotDueThisMinute((DateTime due, string message) a) => !IsDueThisMinute(a);
 
-			internal void lx(object s, FormClosedEventArgs e)
+			internal void OnFormClosed(object s, FormClosedEventArgs e)
 			{
-				if (lu._alertPopup == reminderForm)
-					lu._alertPopup = null;
+				if (owner._alertPopup == reminderForm)
+					owner._alertPopup = null;
 			}
 
-			internal void ly()
+			internal void ShowCurrent()
 			{
 				if (alerts == null || alerts.Count == 0)
 				{
@@ -86,34 +86,34 @@ namespace FirstInfoView
 				msgLabel.Text = message;
 			}
 
-			internal void lz(object s, EventArgs e)
+			internal void OnPreviousClick(object s, EventArgs e)
 			{
 				current = (current - 1 + alerts.Count) % alerts.Count;
-				ly();
+				ShowCurrent();
 			}
 
-			internal void ma(object s, EventArgs e)
+			internal void OnNextClick(object s, EventArgs e)
 			{
 				current = (current + 1) % alerts.Count;
-				ly();
+				ShowCurrent();
 			}
 
-			internal void mb(object s, EventArgs e)
+			internal void OnAllRemindersClick(object s, EventArgs e)
 			{
-				lu.BringAppToFront();
+				owner.BringAppToFront();
 				reminderForm.Close();
-				lu.BeginInvoke(new Action(() => lu.ShowAllReminders()));
+				owner.BeginInvoke(new Action(() => owner.ShowAllReminders()));
 			}
 
-			internal void mc(object s, EventArgs e)
+			internal void OnCloseClick(object s, EventArgs e)
 			{
 				reminderForm.Close();
 			}
 
-			internal void md(object s, EventArgs e)
+			internal void OnShowInLogClick(object s, EventArgs e)
 			{
-				var current = alerts[this.current];
-				var dueDate = current.due;
+				var alert = alerts[current];
+				var dueDate = alert.due;
 				string datePart = dueDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 				string timePart = dueDate.ToString("HH:mm", CultureInfo.InvariantCulture);
 
@@ -121,43 +121,43 @@ namespace FirstInfoView
 				var pattern = @"\[\s*reminder\s*:\s*" +
 							  Regex.Escape(datePart) + @"\s+" +
 							  Regex.Escape(timePart) + @"\s*\]";
-				Match m = new Regex(pattern, RegexOptions.IgnoreCase).Match(lu.richTextBox1.Text);
+				Match m = new Regex(pattern, RegexOptions.IgnoreCase).Match(owner.richTextBox1.Text);
 				if (m.Success)
 				{
 					reminderForm.Close();
-					lu.BringAppToFront();
-					lu.richTextBox1.SelectionStart = m.Index;
-					lu.richTextBox1.SelectionLength = m.Length;
-					lu.richTextBox1.ScrollToCaret();
-					lu.richTextBox1.Focus();
+					owner.BringAppToFront();
+					owner.richTextBox1.SelectionStart = m.Index;
+					owner.richTextBox1.SelectionLength = m.Length;
+					owner.richTextBox1.ScrollToCaret();
+					owner.richTextBox1.Focus();
 				}
 			}
-			internal ToolStripItem me(string text, TimeSpan ts)
+			internal ToolStripItem AddSnoozeItem(string text, TimeSpan delay)
 			{
-				var snooze = new y();
-				snooze.mp = this;
-				snooze.ts = ts;
+				var snooze = new SnoozeChoice();
+				snooze.popup = this;
+				snooze.delay = delay;
 				var item = new ToolStripMenuItem(text);
-				item.Click += snooze.mq;
+				item.Click += snooze.OnClick;
 				snoozeMenu.Items.Add(item);
 				return item;
 			}
 
-			internal void mf(TimeSpan delta)
+			internal void Snooze(TimeSpan delta)
 			{
-				var current = alerts[this.current];
-				var oldDueDate = current.due;
-				var message = current.message;
+				var alert = alerts[current];
+				var oldDueDate = alert.due;
+				var message = alert.message;
 				var newDueDate = DateTime.Now.Add(delta);
 
 				// Save selection to preserve it
-				int savedSelectionStart = lu.richTextBox1.SelectionStart;
-				int savedSelectionLength = lu.richTextBox1.SelectionLength;
+				int savedSelectionStart = owner.richTextBox1.SelectionStart;
+				int savedSelectionLength = owner.richTextBox1.SelectionLength;
 
-				string neww = newDueDate.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture);
+				string newDueText = newDueDate.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture);
 
 				// Get the text lines
-				var lines = lu.richTextBox1.Lines;
+				var lines = owner.richTextBox1.Lines;
 				bool updated = false;
 
 				// 1) If no message, fallback to tag match
@@ -166,9 +166,9 @@ namespace FirstInfoView
 					// Find the line with the matching tag
 					for (int i = 0; i < lines.Length; i++)
 					{
-						if (lu.LineContainsReminderTag(lines[i], oldDueDate))
+						if (owner.LineContainsReminderTag(lines[i], oldDueDate))
 						{
-							lines[i] = lu.ReplaceReminderTagInLine(lines[i], oldDueDate, newDueDate);
+							lines[i] = owner.ReplaceReminderTagInLine(lines[i], oldDueDate, newDueDate);
 							updated = true;
 							break;
 						}
@@ -181,7 +181,7 @@ namespace FirstInfoView
 					var lineMatchIndex = -1;
 					for (int i = 0; i < lines.Length; i++)
 					{
-						if (!lu.LineContainsReminderTag(lines[i], oldDueDate))
+						if (!owner.LineContainsReminderTag(lines[i], oldDueDate))
 							continue;
 						if (lines[i].Contains(needle))
 						{
@@ -191,7 +191,7 @@ namespace FirstInfoView
 					}
 					if (lineMatchIndex >= 0)
 					{
-						lines[lineMatchIndex] = lu.ReplaceReminderTagInLine(
+						lines[lineMatchIndex] = owner.ReplaceReminderTagInLine(
 							lines[lineMatchIndex], oldDueDate, newDueDate);
 						updated = true;
 					}
@@ -203,11 +203,11 @@ namespace FirstInfoView
 							var line = lines[i];
 							if (line.Contains("[reminder:") && line.Contains(needle))
 							{
-								var mm = Regex.Match(line,
+								var m = Regex.Match(line,
 									@"\[reminder:\s*\d{4}-\d{2}-\d{2}(?:\s+\d{2}:\d{2})?\s*\]");
-								if (mm.Success)
+								if (m.Success)
 								{
-									lines[i] = line.Replace(mm.Value, $"[reminder: {neww}]");
+									lines[i] = line.Replace(m.Value, $"[reminder: {newDueText}]");
 									updated = true;
 									break;
 								}
@@ -218,21 +218,21 @@ namespace FirstInfoView
 
 				if (updated)
 				{
-					lu.richTextBox1.Lines = lines;
-					lu.BeginInvoke(new Action(() =>
+					owner.richTextBox1.Lines = lines;
+					owner.BeginInvoke(new Action(() =>
 					{
 						try
 						{
-							lu.richTextBox1.SelectionStart = Math.Min(savedSelectionStart, lu.richTextBox1.Text.Length);
-							lu.richTextBox1.SelectionLength = savedSelectionLength;
-							lu.richTextBox1.ScrollToCaret();
+							owner.richTextBox1.SelectionStart = Math.Min(savedSelectionStart, owner.richTextBox1.Text.Length);
+							owner.richTextBox1.SelectionLength = savedSelectionLength;
+							owner.richTextBox1.ScrollToCaret();
 						}
 						catch { /* Ignore selection errors */ }
 					}));
 					// snoozed → drop from our live list
-					alerts.RemoveAt(this.current);
-					if (this.current >= alerts.Count) this.current = 0;
-					if (alerts.Count > 0) ly();
+					alerts.RemoveAt(current);
+					if (current >= alerts.Count) current = 0;
+					if (alerts.Count > 0) ShowCurrent();
 					else reminderForm.Close();
 				}
 				else
@@ -241,12 +241,12 @@ namespace FirstInfoView
 				}
 			}
 
-			internal void mg(object s, EventArgs e)
+			internal void OnCustomSnoozeClick(object s, EventArgs e)
 			{
 				// show custom snooze picker
-				var current = alerts[this.current];
-				var oldTime = current.due;
-				var message = current.message;
+				var alert = alerts[current];
+				var oldTime = alert.due;
+				var message = alert.message;
 
 				// build dialog
 				using var dlg = new Form
@@ -290,22 +290,22 @@ namespace FirstInfoView
 						MessageBox.Show("Please select a future date and time.", "Invalid Time", MessageBoxButtons.OK, MessageBoxIcon.Warning);
 						return;
 					}
-					// perform the same snooze logic as mf
+					// perform the same snooze logic as Snooze
 					var snoozed = (oldTime: oldTime, message: message);
-					mh(targetTime, ref snoozed);
+					SnoozeUntil(targetTime, ref snoozed);
 				}
 			}
 
-			internal void mh(DateTime targetTime, ref (DateTime oldTime, string message) a)
+			internal void SnoozeUntil(DateTime targetTime, ref (DateTime oldTime, string message) a)
 			{
-				// mimic mf logic, replacing old tag with new targetTime
+				// mimic Snooze logic, replacing old tag with new targetTime
 				// Save selection to preserve it
-				int savedSelectionStart = lu.richTextBox1.SelectionStart;
-				int savedSelectionLength = lu.richTextBox1.SelectionLength;
+				int savedSelectionStart = owner.richTextBox1.SelectionStart;
+				int savedSelectionLength = owner.richTextBox1.SelectionLength;
 
-				string neww = targetTime.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture);
+				string newDueText = targetTime.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture);
 
-				var lines = lu.richTextBox1.Lines;
+				var lines = owner.richTextBox1.Lines;
 				bool updated = false;
 
 				// 1) If no message, fallback to tag match
@@ -314,9 +314,9 @@ namespace FirstInfoView
 					// Find the line with the matching tag
 					for (int i = 0; i < lines.Length; i++)
 					{
-						if (lu.LineContainsReminderTag(lines[i], a.oldTime))
+						if (owner.LineContainsReminderTag(lines[i], a.oldTime))
 						{
-							lines[i] = lu.ReplaceReminderTagInLine(lines[i], a.oldTime, targetTime);
+							lines[i] = owner.ReplaceReminderTagInLine(lines[i], a.oldTime, targetTime);
 							updated = true;
 							break;
 						}
@@ -329,7 +329,7 @@ namespace FirstInfoView
 					var lineMatchIndex = -1;
 					for (int i = 0; i < lines.Length; i++)
 					{
-						if (!lu.LineContainsReminderTag(lines[i], a.oldTime))
+						if (!owner.LineContainsReminderTag(lines[i], a.oldTime))
 							continue;
 						if (lines[i].Contains(needle))
 						{
@@ -339,7 +339,7 @@ namespace FirstInfoView
 					}
 					if (lineMatchIndex >= 0)
 					{
-						lines[lineMatchIndex] = lu.ReplaceReminderTagInLine(
+						lines[lineMatchIndex] = owner.ReplaceReminderTagInLine(
 							lines[lineMatchIndex], a.oldTime, targetTime);
 						updated = true;
 					}
@@ -355,7 +355,7 @@ namespace FirstInfoView
 									@"\[reminder:\s*\d{4}-\d{2}-\d{2}(?:\s+\d{2}:\d{2})?\s*\]");
 								if (m.Success)
 								{
-									lines[i] = line.Replace(m.Value, $"[reminder: {neww}]");
+									lines[i] = line.Replace(m.Value, $"[reminder: {newDueText}]");
 									updated = true;
 									break;
 								}
@@ -366,21 +366,21 @@ namespace FirstInfoView
 
 				if (updated)
 				{
-					lu.richTextBox1.Lines = lines;
-					lu.BeginInvoke(new Action(() =>
+					owner.richTextBox1.Lines = lines;
+					owner.BeginInvoke(new Action(() =>
 					{
 						try
 						{
-							lu.richTextBox1.SelectionStart = Math.Min(savedSelectionStart, lu.richTextBox1.Text.Length);
-							lu.richTextBox1.SelectionLength = savedSelectionLength;
-							lu.richTextBox1.ScrollToCaret();
+							owner.richTextBox1.SelectionStart = Math.Min(savedSelectionStart, owner.richTextBox1.Text.Length);
+							owner.richTextBox1.SelectionLength = savedSelectionLength;
+							owner.richTextBox1.ScrollToCaret();
 						}
 						catch { /* Ignore selection errors */ }
 					}));
 					// snoozed → drop from our live list
-					alerts.RemoveAt(this.current);
-					if (this.current >= alerts.Count) this.current = 0;
-					if (alerts.Count > 0) ly();
+					alerts.RemoveAt(current);
+					if (current >= alerts.Count) current = 0;
+					if (alerts.Count > 0) ShowCurrent();
 					else reminderForm.Close();
 				}
 				else
@@ -389,25 +389,25 @@ namespace FirstInfoView
 				}
 			}
 
-			internal void mi(object s, EventArgs e)
+			internal void OnSnoozeButtonClick(object s, EventArgs e)
 			{
 				// drop-down next to snooze
 				var pt = btnSnooze.PointToScreen(new Point(0, btnSnooze.Height));
 				snoozeMenu.Show(pt);
 			}
 
-			internal void mj(object s, EventArgs e)
+			internal void OnMarkDoneClick(object s, EventArgs e)
 			{
-				var current = alerts[this.current];
-				var oldDueDate = current.due;
-				var message = current.message;
+				var alert = alerts[current];
+				var oldDueDate = alert.due;
+				var message = alert.message;
 
 				// Save selection to preserve it
-				int savedSelectionStart = lu.richTextBox1.SelectionStart;
-				int savedSelectionLength = lu.richTextBox1.SelectionLength;
+				int savedSelectionStart = owner.richTextBox1.SelectionStart;
+				int savedSelectionLength = owner.richTextBox1.SelectionLength;
 
 				// Use your existing marking method
-				var markInfo = lu.MarkReminderAsDone(oldDueDate, message);
+				var markInfo = owner.MarkReminderAsDone(oldDueDate, message);
 
 				if (markInfo is not null && markInfo.Value.changed)
 				{
@@ -434,36 +434,36 @@ namespace FirstInfoView
 						adjustedSelectionStart = reminderStart + reminderNewLength;
 					}
 					// Restore selection with safety checks
-					lu.BeginInvoke(new Action(() =>
+					owner.BeginInvoke(new Action(() =>
 					{
 						try
 						{
 							// Ensure safe bounds
 							adjustedSelectionStart = Math.Min(Math.Max(0, adjustedSelectionStart),
-															  lu.richTextBox1.Text.Length);
-							lu.richTextBox1.SelectionStart = adjustedSelectionStart;
-							lu.richTextBox1.SelectionLength = Math.Min(savedSelectionLength,
-																	   lu.richTextBox1.Text.Length - adjustedSelectionStart);
-							lu.richTextBox1.ScrollToCaret();
+															  owner.richTextBox1.Text.Length);
+							owner.richTextBox1.SelectionStart = adjustedSelectionStart;
+							owner.richTextBox1.SelectionLength = Math.Min(savedSelectionLength,
+																	   owner.richTextBox1.Text.Length - adjustedSelectionStart);
+							owner.richTextBox1.ScrollToCaret();
 						}
 						catch { /* Ignore selection errors */ }
 					}));
 					// remove from the live list
-					alerts.RemoveAt(this.current);
-					if (this.current >= alerts.Count) this.current = 0;
-					if (alerts.Count > 0) ly();
+					alerts.RemoveAt(current);
+					if (current >= alerts.Count) current = 0;
+					if (alerts.Count > 0) ShowCurrent();
 					else reminderForm.Close();
 				}
 			}
 
-			internal void mk(object s, EventArgs e)
+			internal void OnDoneButtonClick(object s, EventArgs e)
 			{
 				// drop‐down next to done
 				var pt = btnDone.PointToScreen(new Point(0, btnDone.Height));
 				doneMenu.Show(pt);
 			}
 
-			internal void ml(object s, EventArgs e)
+			internal void OnShown(object s, EventArgs e)
 			{
 				// forcibly remove focus from the Snooze button
 				btnClose.Focus();

@@ -7,16 +7,14 @@ namespace FirstInfoView
 {
 	public partial class Form1 : Form
 	{
-		private sealed class x
+		private sealed class DueReminderPopupFlasher
 		{
 			public int flashCount = 0;
 			public System.Windows.Forms.Timer flashTimer, startFlashTimer;
 			public bool isFlashing = false;
-			public w mm;
+			public DueReminderPopup popup;
 
-			public x() { }
-
-			internal void mn(object s, EventArgs e)
+			internal void OnFlashTick(object s, EventArgs e)
 			{
 				if (flashCount >= 6)
 				{
@@ -30,30 +28,30 @@ namespace FirstInfoView
 				if (isFlashing)
 				{
 					// Flash to bright yellow and slightly transparent
-					mm.reminderForm.BackColor = Color.LightYellow;
-					mm.reminderForm.Opacity = 0.8;
+					popup.reminderForm.BackColor = Color.LightYellow;
+					popup.reminderForm.Opacity = 0.8;
 
 					// Bring to front and activate each time it flashes
-					mm.reminderForm.BringToFront();
-					mm.reminderForm.Activate();
+					popup.reminderForm.BringToFront();
+					popup.reminderForm.Activate();
 
 					// Use Windows API to force the window to the top
 					try
 					{
-						Form1.SetForegroundWindow(mm.reminderForm.Handle);
-						Form1.FlashWindow(mm.reminderForm.Handle, true);
+						Form1.SetForegroundWindow(popup.reminderForm.Handle);
+						Form1.FlashWindow(popup.reminderForm.Handle, true);
 					}
 					catch { /* Ignore API errors */ }
 				}
 				else
 				{
 					// Back to normal appearance
-					mm.reminderForm.BackColor = SystemColors.Control;
-					mm.reminderForm.Opacity = 1.0;
+					popup.reminderForm.BackColor = SystemColors.Control;
+					popup.reminderForm.Opacity = 1.0;
 				}
 			}
 
-			internal void mo(object s, EventArgs e)
+			internal void OnStartFlashTick(object s, EventArgs e)
 			{
 				startFlashTimer.Stop();
 				startFlashTimer.Dispose();
