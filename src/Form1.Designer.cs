@@ -145,7 +145,7 @@ public partial class Form1 : Form
 		richTextBox1.ImeMode = ImeMode.NoControl;
 		richTextBox1.Location = new Point(3, 3);
 		richTextBox1.Name = "richTextBox1";
-		richTextBox1.Size = new Size(WM_HOTKEY, 525);
+		richTextBox1.Size = new Size(786, 525);
 		richTextBox1.TabIndex = 0;
 		richTextBox1.Text = "";
 		richTextBox1.TextChanged += richTextBox1_TextChanged;
@@ -256,7 +256,7 @@ public partial class Form1 : Form
 		listBox1.ItemHeight = 15;
 		listBox1.Location = new Point(3, 3);
 		listBox1.Name = "listBox1";
-		listBox1.Size = new Size(WM_HOTKEY, 525);
+		listBox1.Size = new Size(786, 525);
 		listBox1.TabIndex = 1;
 		listBox1.DrawItem += ListBox1_DrawItem;
 		listBox1.SelectedIndexChanged += listBox1_SelectedIndexChanged;
@@ -482,7 +482,7 @@ public partial class Form1 : Form
 
 		// portToolLabel
 		portToolLabel.AutoSize = true;
-		portToolLabel.Font = new Font("Segoe UI", DEFAULT_NOTE_EDITOR_FONT_SIZE, FontStyle.Bold);
+		portToolLabel.Font = new Font("Segoe UI", 12F, FontStyle.Bold);
 		portToolLabel.Location = new Point(1, 175);
 		portToolLabel.Name = "portToolLabel";
 		portToolLabel.Size = new Size(212, 21);
@@ -491,7 +491,7 @@ public partial class Form1 : Form
 
 		// toolTitleLabel
 		toolTitleLabel.AutoSize = true;
-		toolTitleLabel.Font = new Font("Segoe UI", DEFAULT_NOTE_EDITOR_FONT_SIZE, FontStyle.Bold);
+		toolTitleLabel.Font = new Font("Segoe UI", 12F, FontStyle.Bold);
 		toolTitleLabel.Location = new Point(2, 38);
 		toolTitleLabel.Margin = new Padding(2, 0, 2, 0);
 		toolTitleLabel.Name = "toolTitleLabel";
