@@ -11,7 +11,7 @@ namespace FirstInfoView
 			var raw = wolMacTextBox.Text;
 			string hex = System.Text.RegularExpressions.Regex.Replace(raw, @"[^0-9A-Fa-f]", "");
 			if (hex.Length % 2 == 1) hex = hex.Substring(0, hex.Length - 1);
-			var pairs = System.Linq.Enumerable.Range(0, hex.Length / 2)
+			var pairs = Enumerable.Range(0, hex.Length / 2)
 				.Select(i => hex.Substring(i * 2, 2).ToUpper());
 			wolMacTextBox.Text = string.Join(":", pairs);
 			SaveAppData();
@@ -24,9 +24,7 @@ namespace FirstInfoView
 			var ip = addr.Address;
 			var mask = addr.IPv4Mask;
 			var broadcast = GetBroadcastAddress(ip, mask);
-			var bxTextBox = base.Controls.Find("wolBroadcastTextBox", true).OfType<System.Windows.Forms.TextBox>().FirstOrDefault();
-			if (bxTextBox != null)
-				bxTextBox.Text = broadcast.ToString();
+			wolBroadcastTextBox.Text = broadcast.ToString();
 		}
 
 		/// <summary>The first IPv4 address of the first active interface that has one.</summary>
@@ -71,14 +69,12 @@ namespace FirstInfoView
 		{
 			try
 			{
-				string mac = (base.Controls.Find("wolMacTextBox", true).First() as System.Windows.Forms.TextBox).Text;
-				string broadcast = (base.Controls.Find("wolBroadcastTextBox", true).First() as System.Windows.Forms.TextBox).Text;
-				SendWakeOnLan(mac, broadcast);
-				System.Windows.Forms.MessageBox.Show("Magic packet sent!", "WOL", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
+				SendWakeOnLan(wolMacTextBox.Text, wolBroadcastTextBox.Text);
+				MessageBox.Show("Magic packet sent!", "WOL", MessageBoxButtons.OK, MessageBoxIcon.Information);
 			}
 			catch (Exception ex)
 			{
-				System.Windows.Forms.MessageBox.Show("Error during WOL: " + ex.Message, "WOL Error", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
+				MessageBox.Show("Error during WOL: " + ex.Message, "WOL Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
 			}
 		}
 
@@ -208,9 +204,9 @@ namespace FirstInfoView
 			}
 
 			// Strip protocol (http:// or https://) if present, then strip any trailing path
-			if (host.StartsWith("http://", System.StringComparison.OrdinalIgnoreCase))
+			if (host.StartsWith("http://", StringComparison.OrdinalIgnoreCase))
 				host = host.Substring(7);
-			else if (host.StartsWith("https://", System.StringComparison.OrdinalIgnoreCase))
+			else if (host.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
 				host = host.Substring(8);
 
 			int slashIndex = host.IndexOf('/');
@@ -245,9 +241,9 @@ namespace FirstInfoView
 				host = "127.0.0.1";
 
 			// Strip protocol (http:// or https://) if present, then strip any trailing path
-			if (host.StartsWith("http://", System.StringComparison.OrdinalIgnoreCase))
+			if (host.StartsWith("http://", StringComparison.OrdinalIgnoreCase))
 				host = host.Substring(7);
-			else if (host.StartsWith("https://", System.StringComparison.OrdinalIgnoreCase))
+			else if (host.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
 				host = host.Substring(8);
 
 			int slashIndex = host.IndexOf('/');
