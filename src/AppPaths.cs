@@ -9,7 +9,7 @@
 namespace FirstInfoView
 {
     /// <summary>
-    /// Central definition of the folder layout (issue #266).
+    /// Central definition of the folder layout.
     ///
     /// The exe folder holds only the application files, readme.txt and the
     /// folders below. Everything else (config.json, data.log, contacts.CSV,
@@ -21,7 +21,7 @@ namespace FirstInfoView
         /// <summary>
         /// Folder that holds all image files. The earlier name of this folder,
         /// "logscreens", no longer fits because it is also used for contacts,
-        /// profiles, tickets and other screens (issue #268).
+        /// profiles, tickets and other screens.
         /// </summary>
         private const string ImagesFolderName = "images";
 
@@ -99,7 +99,7 @@ namespace FirstInfoView
         // Saved What's New templates
         internal static string TemplatesDir => Path.Combine(BaseDir, "templates");
 
-        // All captured screenshots (#265, #268).
+        // All captured screenshots.
         internal static string ImagesDir => Path.Combine(BaseDir, ImagesFolderName);
 
         // Old folder, kept only as a backup until its contents were moved.
@@ -143,8 +143,7 @@ namespace FirstInfoView
         }
 
         /// <summary>
-        /// Moves the contents of the old "logscreens" folder into "images"
-        /// (issue #268).
+        /// Moves the contents of the old "logscreens" folder into "images".
         ///
         /// Files are copied, not renamed, so an old installation that is still
         /// running, or a file that is still open, cannot block the move. Files

@@ -148,7 +148,7 @@ namespace FirstInfoView
                     if (ownerRunning)
                     {
                         // One instance per Windows account. Never both editing
-                        // the same files: the second launch just closes (#281).
+                        // the same files: the second launch just closes.
                         if (recentRun)
                         {
                             ShowAlreadyOpeningMessage();

@@ -375,7 +375,7 @@ public partial class Form1 : Form
 			Anchor = AnchorStyles.Right | AnchorStyles.Top // Anchor to the right edge
 		};
 
-		// NEW: Instruction Label at the Left
+		// Instruction label at the left
 		var instructionLabel = new Label
 		{
 			Text = "Double-click on the reminder line to bring it to the log record.",

@@ -326,7 +326,6 @@ namespace FirstInfoView
             AlignMoreButtonToHeaderRow();
         }
 
-        // 02 - One of the log editor's paste methods  
         private void EnsureLogscreensDir()
         {
             // Creates the image folder on demand; CreateDirectory also creates any missing parent
@@ -483,8 +482,7 @@ namespace FirstInfoView
 
 
 
-        // 05 (main journal (log screen window)) notes : 18 
-        // 01 - Open the folder with image files (logscreens)
+        // Open the folder with image files (logscreens)
         private void openDirToolStripMenuItem_Click(object sender, EventArgs e)
         {
             // Any failure in creating or opening the folder is shown to the user, not thrown.
@@ -518,7 +516,7 @@ namespace FirstInfoView
 
 
 
-        // 02 - Open the folder with note files
+        // Open the folder with note files
         private void viewNotesToolStripMenuItem_Click(object sender, EventArgs e)
         {
             // Same pattern as the image folder, applied to the notes folder.
@@ -548,7 +546,7 @@ namespace FirstInfoView
             }
         }
 
-        // 04 - 28/09/2025 - Open the folder with note templates
+        // Open the folder with note templates
         private void TemplatesToolStripMenuItem_Click(object sender, EventArgs e)
         {
             // Same pattern again, for the templates folder under the base directory.
