@@ -47,9 +47,6 @@ public partial class Form1 : Form
 
 	public bool IsDarkMode => _darkMode;
 
-	/// <summary>This window's menu: the log's context menu.</summary>
-	private ContextMenuStrip mnuMain => cmsLog;
-
 	public Form1()
 	{
 		InitializeComponent();

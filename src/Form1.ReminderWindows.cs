@@ -487,7 +487,7 @@ public partial class Form1 : Form
 			if (e.KeyCode == Keys.Escape) form.Close();
 		};
 
-		mnuMain.Disposed += new EventHandler(this.OnMainFormDisposed);
+		cmsLog.Disposed += OnMainFormDisposed;
 
 		form.Controls.Add(listBox);
 		form.Controls.Add(bottomBar);
@@ -716,7 +716,7 @@ public partial class Form1 : Form
 	private string ReplaceReminderTagInLine(string line, DateTime oldDue, DateTime newDue) =>
 		ReminderTagRegexFor(oldDue).Replace(line, $"[reminder: {newDue.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture)}]", 1);
 
-	/// <summary>Closes the reminder windows and stops their timers when the main menu goes away.</summary>
+	/// <summary>Closes the reminder windows and stops their timers when the log menu is disposed with the window.</summary>
 	private void OnMainFormDisposed(object sender, EventArgs e)
 	{
 		_reminderCheckTimer?.Dispose();
