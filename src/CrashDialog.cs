@@ -170,9 +170,8 @@ namespace FirstInfoView
             Color accent = darkMode ? Color.FromArgb(255, 110, 100) : Color.FromArgb(196, 43, 28);
             foreach (Label label in messageLabels)
             {
-                Control valueLabel = label;
-                valueLabel.ForeColor = accent;
-                if (valueLabel is LinkLabel errorLogLabel)
+                label.ForeColor = accent;
+                if (label is LinkLabel errorLogLabel)
                 {
                     errorLogLabel.LinkColor = accent;
                     errorLogLabel.ActiveLinkColor = accent;

@@ -55,10 +55,7 @@ namespace FirstInfoView
                 return;
             }
 
-            Color darkTabPaintBackBase = ThemeManager.DarkControlBack;
-            Color darkTabPaintBackStrip = ThemeManager.DarkControlBackAlt;
-
-            using (SolidBrush baseBrush = new SolidBrush(darkTabPaintBackBase))
+            using (SolidBrush baseBrush = new SolidBrush(ThemeManager.DarkControlBack))
             {
                 // The whole client area gets the dark base colour before the base paint runs.
                 e.Graphics.FillRectangle(baseBrush, ClientRectangle);
@@ -74,7 +71,7 @@ namespace FirstInfoView
                 : ItemSize.Height + 8;
             Rectangle headerStripRect = new Rectangle(0, 0, Width, tabHeight);
 
-            using (SolidBrush stripBrush = new SolidBrush(darkTabPaintBackStrip))
+            using (SolidBrush stripBrush = new SolidBrush(ThemeManager.DarkControlBackAlt))
             {
                 e.Graphics.FillRectangle(stripBrush, headerStripRect);
             }

@@ -8,8 +8,7 @@ namespace FirstInfoView
 	{
 		private void WolMacTextBox_Leave(object sender, EventArgs e)
 		{
-			var raw = wolMacTextBox.Text;
-			string hex = System.Text.RegularExpressions.Regex.Replace(raw, @"[^0-9A-Fa-f]", "");
+			string hex = System.Text.RegularExpressions.Regex.Replace(wolMacTextBox.Text, @"[^0-9A-Fa-f]", "");
 			if (hex.Length % 2 == 1) hex = hex.Substring(0, hex.Length - 1);
 			var pairs = Enumerable.Range(0, hex.Length / 2)
 				.Select(i => hex.Substring(i * 2, 2).ToUpper());
@@ -21,10 +20,7 @@ namespace FirstInfoView
 		{
 			var addr = FindLocalIPv4Address();
 			if (addr == null) return;
-			var ip = addr.Address;
-			var mask = addr.IPv4Mask;
-			var broadcast = GetBroadcastAddress(ip, mask);
-			wolBroadcastTextBox.Text = broadcast.ToString();
+			wolBroadcastTextBox.Text = GetBroadcastAddress(addr.Address, addr.IPv4Mask).ToString();
 		}
 
 		/// <summary>The first IPv4 address of the first active interface that has one.</summary>

@@ -361,8 +361,7 @@ namespace FirstInfoView
                         // The image is encoded as PNG into memory first, then written to disk in
                         // one call.
                         img.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
-                        var bytes = ms.ToArray();
-                        File.WriteAllBytes(fileName, bytes);
+                        File.WriteAllBytes(fileName, ms.ToArray());
                     }
 
                     // Insert line
@@ -641,12 +640,12 @@ namespace FirstInfoView
                     // Produces "[reminder: yyyy-MM-dd HH:mm] ", the date-plus-time form that
                     // reminderRegex in TryOpenLinkAtPosition accepts.
                     string dtStr = dtp.Value.ToString("yyyy-MM-dd HH:mm");
-                    string redText = $"[reminder: {dtStr}] ";
+                    string reminderTag = $"[reminder: {dtStr}] ";
                     int pos = richTextBox1.SelectionStart;
                     // The tag is inserted by rebuilding Text at the caret position, and the caret
                     // is then moved past the tag.
-                    richTextBox1.Text = richTextBox1.Text.Insert(pos, redText);
-                    richTextBox1.SelectionStart = pos + redText.Length;
+                    richTextBox1.Text = richTextBox1.Text.Insert(pos, reminderTag);
+                    richTextBox1.SelectionStart = pos + reminderTag.Length;
                     dlg.DialogResult = DialogResult.OK;
                     dlg.Close();
                 };

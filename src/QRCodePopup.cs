@@ -202,14 +202,10 @@ public class QRCodePopup : Form
     {
         try
         {
-            // QR codes can store text directly without encoding issues
-            // Just use the text as-is for maximum compatibility
-            string qrText = text;
-
             using var qrGenerator = new QRCodeGenerator();
             // ECC level Q lets a reader recover about a quarter of damaged modules, trading
             // capacity for robustness.
-            using var qrData = qrGenerator.CreateQrCode(qrText, QRCodeGenerator.ECCLevel.Q);
+            using var qrData = qrGenerator.CreateQrCode(text, QRCodeGenerator.ECCLevel.Q);
             using var qrCode = new QRCode(qrData);
             // Twenty pixels per module, and the Zoom size mode scales the bitmap to fit the
             // 280x280 box while keeping its aspect ratio.
@@ -231,7 +227,7 @@ public class QRCodePopup : Form
         string displayText;
         if (text.Length > 60)
         {
-            int sixtyCharIndex = 60;
+            int cutIndex = 60;
             // Looks back from index 60 to 40 for whitespace so the preview ends on a word
             // boundary. For example, with spaces at 38 and 52 and none from 53 to 60, it cuts at
             // 52. With no whitespace in that window it cuts at exactly 60.
@@ -241,13 +237,13 @@ public class QRCodePopup : Form
                 // text longer than 60 characters.
                 if (i < text.Length && (text[i] == ' ' || text[i] == '\n' || text[i] == '\r'))
                 {
-                    sixtyCharIndex = i;
+                    cutIndex = i;
                     break;
                 }
             }
             // Trim drops whitespace at the cut before the ellipsis is appended, so the preview
             // holds at most 60 characters plus "...".
-            displayText = text.Substring(0, sixtyCharIndex).Trim() + "...";
+            displayText = text.Substring(0, cutIndex).Trim() + "...";
         }
         else
         {
@@ -502,12 +498,9 @@ public class QRCodePopup : Form
                 return;
             }
 
-            // Always use normalized text for QR codes for consistent, clean representation
-            var textForQR = normalizedText;
-
             // The using declaration disposes the popup after the modal dialog returns, or right
             // away if construction already disposed it.
-            using var qrPopup = new QRCodePopup(textForQR, darkMode);
+            using var qrPopup = new QRCodePopup(normalizedText, darkMode);
             if (!qrPopup.IsDisposed)
                 qrPopup.ShowDialog(owner);
             else
